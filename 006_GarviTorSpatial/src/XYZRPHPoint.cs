@@ -100,7 +100,7 @@ namespace GarviTor.Spatial
         /// <param name="roll">Roll : Angle about X-axis</param>
         /// <param name="pitch">Pitch : Angle about Y-axis</param>
         /// <param name="heading">Heading : Angle about Z-axis</param>
-        public XYZRPHPoint(double x, double y, double z, double roll, double pitch, double heading)
+        public XYZRPHPoint(double x, double y, double z, double roll = 0, double pitch = 0, double heading = 0)
         {
             X = x;
             Y = y;

@@ -6,30 +6,6 @@ namespace GarviTor.Spatial.ICP
 { 
   
     /// <summary>
-    /// Specifies the transformation estimation method used for ICP operations
-    /// </summary>
-    public enum EstimationType
-    {
-        /// <summary>
-        /// 2D Transformation
-        /// </summary>
-        [Description("2D")]
-        TwoD,
-
-        /// <summary>
-        /// 3 Point Transformation
-        /// </summary>
-        [Description("3 Point")]
-        ThreePoint,
-
-        /// <summary>
-        /// Singular Value Decomposition transformation
-        /// </summary>
-        [Description("SVD")]
-        SVD
-    }
-
-    /// <summary>
     /// Provides an interface to the native code ICP DLL
     /// </summary>
     [SuppressUnmanagedCodeSecurity()]
@@ -57,7 +33,7 @@ namespace GarviTor.Spatial.ICP
         /// <param name="tranformationRotationEpsilon">The rotational epsilon/difference between the source and target points at which the routine should terminate</param>
         /// <param name="maxCorrespondenceDistance">The distance to the nearest point in the target dataset beyond which points from the source dataset should be considered outliers</param>
         /// <param name="transformEstimationType">Specifies the transformation estimation method used for transforming correspondences</param>
-        /// <param name="transformMatrix">Populated with the 4x4 transformation matrix between the source and target points (column-major order)</param>
+        /// <param name="transformMatrix">Populated with the 4x4 transformation matrix between the source and target points (row-major order)</param>
         /// <param name="fitnessScore">Populated with the final RMS error between the source and target points</param>
         /// <param name="iterations">Populated with the number of iterations performed by the solver</param>
         /// <param name="correspondences">Populated with the number of unique points used in the final transformation estimation</param>
@@ -138,7 +114,7 @@ namespace GarviTor.Spatial.ICP
 
             // The iteration, fitness and correspondence values come from the ref parameters the
             // native call updated in place.
-            results = new ICPResults(iterations, fitness, correspondences, transform);
+            results = new ICPResults(iterations, fitness, 0, correspondences, transform);
 
             return true;
         }

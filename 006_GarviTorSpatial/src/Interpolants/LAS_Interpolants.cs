@@ -1,6 +1,5 @@
 using GarviTor.Maths;
 using GarviTor.Spatial.Interpolants;
-using GarviTor.Spatial.PointClouds.Interfaces;
 using MathNet.Spatial.Euclidean;
 using System;
 using System.Collections.Generic;

@@ -93,7 +93,7 @@ namespace GarviTor.Spatial.LASZFiles
         /// <returns>The point from laz point.</returns>
         /// <param name="point">Point.</param>
         /// <param name="header">Header.</param>
-        public static PointCloudPoint FromLazPoint(laszip_point point, laszip_header header)
+        public static PointCloudPoint FromLazPoint(this laszip_point point, laszip_header header)
 		{
 			// The coordinates are scaled and offset by the header. Intensity, source ID, user
 			// data, time, colour and classification are passed through unchanged.
@@ -116,7 +116,7 @@ namespace GarviTor.Spatial.LASZFiles
         /// <returns>The 3D vector from a laz point.</returns>
         /// <param name="point">Point.</param>
         /// <param name="header">Header.</param>
-        public static Vector3D Vector3DFromLazPoint(laszip_point point, laszip_header header)
+        public static Vector3D Vector3DFromLazPoint(this laszip_point point, laszip_header header)
 		{
 			return new Vector3D(
 				XFromPoint(point, header),

@@ -295,8 +295,8 @@ namespace GarviTor.Spatial.PointClouds
 
                 // Any exception from the percentile lookup is reported through errorMessage with a
                 // false result, and the bounds are left at 0.
-                Statistics.PercentileSortedData(sortedPointCloudPoints, outliersPercentage, ref minimum);
-                Statistics.PercentileSortedData(sortedPointCloudPoints, upper, ref maximum);
+                Statistics.PercentileSortedData(sortedPointCloudPoints, outliersPercentage, out minimum);
+                Statistics.PercentileSortedData(sortedPointCloudPoints, upper, out maximum);
                 return true;
             }
             catch (Exception e)

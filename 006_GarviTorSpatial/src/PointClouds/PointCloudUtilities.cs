@@ -140,7 +140,7 @@ namespace GarviTor.Spatial.PointClouds
         /// <param name="zValues">The Z values.</param>
         /// <returns></returns>
         /// <exception cref="System.ArgumentException">Array lengths do not match</exception>
-        public static List<GeoXYZDataPoint> CloudFromArrays(double[] xValues, double[] yValues, double[] zValues)
+        public static List<GeoXYZDataPoint> CloudFromArrays(this double[] xValues, double[] yValues, double[] zValues)
         {
             // All three arrays must be the same length. A null array throws before this check can
             // report anything.
@@ -181,7 +181,7 @@ namespace GarviTor.Spatial.PointClouds
         /// <param name="xValues">The X values.</param>
         /// <param name="yValues">The Y values.</param>
         /// <param name="zValues">The Z values.</param>
-        public static void CloudToArrays<T>(List<T> cloud, ref double[] xValues, ref double[] yValues, ref double[] zValues) where T : IBasePoint
+        public static void CloudToArrays<T>(this List<T> cloud, ref double[] xValues, ref double[] yValues, ref double[] zValues) where T : IBasePoint
         {
             // The passed-in arrays are replaced, not filled. Whatever the caller held by ref is
             // discarded, and every output is sized to the cloud.

@@ -10,7 +10,7 @@ namespace GarviTor.Spatial.Transformations
         /// <param name="point1">The first point to calculate the angle for</param>
         /// <param name="point2">The second point to calculate the angle for</param>
         /// <returns>The angle between the two points</returns>
-        public static double AngleBetweenPoints(GeoXYZDataPoint point1, GeoXYZDataPoint point2)
+        public static double AngleBetweenPoints(this GeoXYZDataPoint point1, GeoXYZDataPoint point2)
         {
             // AngleTo returns an angle between 0 and 180 degrees; a zero-length point gives an
             // undefined angle.

@@ -1,4 +1,3 @@
-using GarviTor.Spatial.MathUtils;
 using System;
 using System.Linq;
 
