@@ -68,9 +68,6 @@ namespace GarviTor.Spatial
         {
             var firstPoint = points.First();
 
-            // Seeding from the first point rather than the inverted defaults is what makes the
-            // else-if in UpdateExtents correct: min never exceeds max, so a value cannot be both a
-            // new min and a new max.
             var bb = new ThreeDRange(firstPoint.X, firstPoint.X, firstPoint.Y, firstPoint.Y, firstPoint.Z, firstPoint.Z);
             foreach (var p in points)
             {
@@ -135,8 +132,8 @@ namespace GarviTor.Spatial
         #region general
 
         /// <summary>
-        /// The else-if relies on min being at most max on each axis; on an inverted range a single
-        /// point would set only the min and leave the max at double.MinValue.
+        /// Each bound is checked on its own, so on the inverted empty range the first point sets
+        /// both the min and the max.
         /// </summary>
         public void UpdateExtents(double x, double y, double z)
         {
@@ -144,7 +141,7 @@ namespace GarviTor.Spatial
             {
                 XMin = x;
             }
-            else if (x > XMax)
+            if (x > XMax)
             {
                 XMax = x;
             }
@@ -152,7 +149,7 @@ namespace GarviTor.Spatial
             {
                 YMin = y;
             }
-            else if (y > YMax)
+            if (y > YMax)
             {
                 YMax = y;
             }
@@ -160,7 +157,7 @@ namespace GarviTor.Spatial
             {
                 ZMin = z;
             }
-            else if (z > ZMax)
+            if (z > ZMax)
             {
                 ZMax = z;
             }

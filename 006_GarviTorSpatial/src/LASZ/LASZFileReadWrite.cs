@@ -1283,7 +1283,7 @@ namespace GarviTor.Spatial.LASZ
                                 lasReader.laszip_read_point();
 
                                 //First add all interpolated points that came before this gpsTime
-                                while (curInterpolatedTime < lasWriter.point.gps_time)
+                                while (interpolatedPointsLeftToAdd && curInterpolatedTime < lasReader.point.gps_time)
                                 {
                                     var onePointToWrite =
                                         new PointCloudPoint(pointCloudData.XValues[curInterpolatedCloudIndex],
