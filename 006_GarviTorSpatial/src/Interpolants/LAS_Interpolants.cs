@@ -204,13 +204,13 @@ namespace GarviTor.Spatial.Interpolants
                 if (m_IndependentVariables[m_SortedVariableIndices[i]] <= variable && variable <= m_IndependentVariables[m_SortedVariableIndices[i + 1]])
                 {
                     startIndex = i;
-                    interpolatedValue = InterpolateAlongContinuousDerivative(m_SortedVariableIndices[i], ((variable - m_IndependentVariables[m_SortedVariableIndices[i]]) / (m_IndependentVariables[m_SortedVariableIndices[i + 1]] - m_IndependentVariables[m_SortedVariableIndices[i]])));
+                    interpolatedValue = InterpolateAlongContinuousDerivative(i, ((variable - m_IndependentVariables[m_SortedVariableIndices[i]]) / (m_IndependentVariables[m_SortedVariableIndices[i + 1]] - m_IndependentVariables[m_SortedVariableIndices[i]])));
                     return true;
                 }
             }
 
             startIndex = m_InputDataPointsCount - 2;
-            interpolatedValue = InterpolateAlongContinuousDerivative(m_SortedVariableIndices[startIndex], ((variable - m_IndependentVariables[m_SortedVariableIndices[startIndex]]) / (m_IndependentVariables[m_SortedVariableIndices[startIndex + 1]] - m_IndependentVariables[m_SortedVariableIndices[startIndex]])));
+            interpolatedValue = InterpolateAlongContinuousDerivative(startIndex, ((variable - m_IndependentVariables[m_SortedVariableIndices[startIndex]]) / (m_IndependentVariables[m_SortedVariableIndices[startIndex + 1]] - m_IndependentVariables[m_SortedVariableIndices[startIndex]])));
             return true;
         }
 
@@ -310,6 +310,9 @@ namespace GarviTor.Spatial.Interpolants
             InputRangeEnd = m_IndependentVariables[m_SortedVariableIndices[(m_InputDataPointsCount - 1)]];
         }
 
+        /// <summary>
+        /// Interpolates within the interval that starts at the knot in sorted position index.
+        /// </summary>
         protected virtual T Interpolate(int index, double independentVariable)
         {
             throw new NotImplementedException("Tried to use Interpolate method without implementing.");
@@ -399,7 +402,7 @@ namespace GarviTor.Spatial.Interpolants
                     startIndex = i;
                     // t is the fraction of the way through the interval. For knots 2 and 4 and a
                     // value of 3, t is 0.5.
-                    interpolatedValue = Interpolate(m_SortedVariableIndices[i], ((variable - m_IndependentVariables[m_SortedVariableIndices[i]]) / (m_IndependentVariables[m_SortedVariableIndices[i + 1]] - m_IndependentVariables[m_SortedVariableIndices[i]])));
+                    interpolatedValue = Interpolate(i, ((variable - m_IndependentVariables[m_SortedVariableIndices[i]]) / (m_IndependentVariables[m_SortedVariableIndices[i + 1]] - m_IndependentVariables[m_SortedVariableIndices[i]])));
                     return true;
                 }
             }
@@ -407,7 +410,7 @@ namespace GarviTor.Spatial.Interpolants
             // The last interval is used for anything the loop did not place, including a value
             // equal to the final knot.
             startIndex = m_InputDataPointsCount - 2;
-            interpolatedValue = Interpolate(m_SortedVariableIndices[startIndex], ((variable - m_IndependentVariables[m_SortedVariableIndices[startIndex]]) / (m_IndependentVariables[m_SortedVariableIndices[startIndex + 1]] - m_IndependentVariables[m_SortedVariableIndices[startIndex]])));
+            interpolatedValue = Interpolate(startIndex, ((variable - m_IndependentVariables[m_SortedVariableIndices[startIndex]]) / (m_IndependentVariables[m_SortedVariableIndices[startIndex + 1]] - m_IndependentVariables[m_SortedVariableIndices[startIndex]])));
             return true;
         }
     }
@@ -423,7 +426,7 @@ namespace GarviTor.Spatial.Interpolants
         {
             // This blends the neighbouring values by t. For values 10 and 20 and t = 0.25, it
             // gives 12.5.
-            return (1 - relativeIndependentVariable) * m_DependentVariables[index] + relativeIndependentVariable * m_DependentVariables[index + 1];
+            return (1 - relativeIndependentVariable) * m_DependentVariables[m_SortedVariableIndices[index]] + relativeIndependentVariable * m_DependentVariables[m_SortedVariableIndices[index + 1]];
         }
     }
 }

@@ -523,9 +523,7 @@ namespace GarviTor.Spatial.PLYFiles
 			writer.WriteHeaderLine(s_BinaryLittleEndian);
 			foreach (string comment in Comments)
 			{
-				// Comments are written without the "comment" tag, while ReadHeader rejects any
-				// line that does not start with a known tag.
-				writer.WriteHeaderLine(comment);
+				writer.WriteHeaderLine(string.Format("{0} {1}", s_CommentTag, comment));
 			}
 
 			foreach (PlyElement element in Elements)

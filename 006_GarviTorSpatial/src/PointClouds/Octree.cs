@@ -271,8 +271,9 @@ namespace GarviTor.Spatial.PointClouds
             {
                 m_Blocks[potentialParentIndex].Points.Add(indexPointPair);
                 // A leaf splits only when it exceeds the limit. With a limit of 8, the 9th point
-                // causes the split.
-                if (m_Blocks[potentialParentIndex].CurrentPopulation <= m_MaxPopulation) 
+                // causes the split. A bucket of identical points cannot be split, so it stays a leaf.
+                if (m_Blocks[potentialParentIndex].CurrentPopulation <= m_MaxPopulation
+                    || m_Blocks[potentialParentIndex].Points.TrueForAll(p => p.Point.Equals(indexPointPair.Point)))
                     return;
 				
                 // The list has to be kept before conversion nulls it.
