@@ -401,8 +401,8 @@ namespace GarviTor.Spatial.PCL
                 string translatedTrajectoryFile = Path.Combine(normalsFilesDirectory, 
                     Path.GetFileNameWithoutExtension(trajFile) + "-translated" + Path.GetExtension(trajFile));
 
-                if (!new GSTrajFile(trajFile).ReadTransformWrite(translatedTrajectoryFile,
-                    transformationMatrix, ref errorMessage)) {
+                if (!new ZEB.TrajFileHandlers.GsTrajFileHandler().ReadTransformAndWriteTrajectory(trajFile, translatedTrajectoryFile,
+                    transformationMatrix, out errorMessage)) {
                     return false;
                 }
 
@@ -426,9 +426,9 @@ namespace GarviTor.Spatial.PCL
             // points would fall outside the octree.
             if (usingTranslatedCoords) {
                 PointUtilities.TransformBy(octreeMaxX, octreeMaxY, octreeMaxZ, transformationMatrix,
-                    ref octreeMaxX, ref octreeMaxY, ref octreeMaxZ);
+                    out octreeMaxX, out octreeMaxY, out octreeMaxZ);
                 PointUtilities.TransformBy(octreeMinX, octreeMinY, octreeMinZ, transformationMatrix,
-                    ref octreeMinX, ref octreeMinY, ref octreeMinZ);
+                    out octreeMinX, out octreeMinY, out octreeMinZ);
             }
 
             Octree temporalOctree = new Octree(octreeBucketSize, octreeMaxX, octreeMaxY, octreeMaxZ,
@@ -442,7 +442,7 @@ namespace GarviTor.Spatial.PCL
                 double z = lidarPointsArray.ZValues[i];
                 if (usingTranslatedCoords) {
                     PointUtilities.TransformBy(x, y, z, transformationMatrix,
-                        ref x, ref y, ref z);
+                        out x, out y, out z);
                 }
                 Vector3D point = new Vector3D(x, y, z);
                 temporalOctree.Insert(i, lidarPointsArray.GpsTime[i],

@@ -57,10 +57,10 @@ namespace GarviTor.Revo.DataProcessing
 			double interpZ = Interpolation.InterpolateBetweenPoints(lowerPoint.Z, upperPoint.Z, interpolationScalor);
 
 			Quaternion qStart = default;
-			QuaternionConversions.QuaternionFromRPH(lowerPoint.Roll, lowerPoint.Pitch, lowerPoint.Heading, ref qStart);
+			QuaternionConversions.QuaternionFromRPH(lowerPoint.Roll, lowerPoint.Pitch, lowerPoint.Heading, out qStart);
 
 			Quaternion qEnd = default;
-			QuaternionConversions.QuaternionFromRPH(upperPoint.Roll, upperPoint.Pitch, upperPoint.Heading, ref qEnd);
+			QuaternionConversions.QuaternionFromRPH(upperPoint.Roll, upperPoint.Pitch, upperPoint.Heading, out qEnd);
 
 			// This interpolates between quaternions rebuilt from the stored roll, pitch and
 			// heading, not from the stored QW to QZ. The new point's quaternion therefore matches
@@ -295,7 +295,7 @@ namespace GarviTor.Revo.DataProcessing
 			out double horizonRoll, out double horizonPitch, out double horizonHeading)
 		{
 			Quaternion q = default;
-			QuaternionConversions.QuaternionFromRPH(revoRoll, revoPitch, revoHeading, ref q);
+			QuaternionConversions.QuaternionFromRPH(revoRoll, revoPitch, revoHeading, out q);
 			// Revo angles are turned into a quaternion and rotated by HorizonRotation. No orbit
 			// flip is applied.
 			GetRPHFromQuaternions(q.W, q.X, q.Y, q.Z, true, false, out horizonRoll, out horizonPitch,

@@ -144,7 +144,7 @@ namespace GarviTor.Revo.DataProcessing
 			var q1 = QuaternionConversions.QuaternionFrom4x4TransformationMatrix(transformationMatrix.Inverse());
 			System.Numerics.Quaternion q2 = default;
 			QuaternionConversions.QuaternionFromRPH(Roll, Pitch, Heading,
-													ref q2);
+													out q2);
 			// The frame rotation is applied on the left of the point's own orientation. Swapping
 			// the factors gives a different result.
 			var q = q1 * q2;

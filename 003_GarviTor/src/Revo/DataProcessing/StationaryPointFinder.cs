@@ -197,11 +197,11 @@ namespace GarviTor.Revo.DataProcessing
 
 			// Heading velocities are never filtered here, so FilteredHeadingVelocities stays null.
 			m_ProgressUpdater?.Invoke("Filtering linear velocities...");
-			if (!Filtering.CentredMedianFilter(LinearVelocities, s_WindowSize, ref m_FilteredLinearVelocities, ref errorMessage))
+			if (!Filtering.CentredMedianFilter(LinearVelocities, s_WindowSize, out m_FilteredLinearVelocities, out errorMessage))
 				return false;
 
 			m_ProgressUpdater?.Invoke("Filtering angular velocities...");
-			if (!Filtering.CentredMedianFilter(AngularVelocities, s_WindowSize, ref m_FilteredAngularVelocities, ref errorMessage))
+			if (!Filtering.CentredMedianFilter(AngularVelocities, s_WindowSize, out m_FilteredAngularVelocities, out errorMessage))
 				return false;
 
 			m_ProgressUpdater?.Invoke("Finding stationary points in linear velocities...");
@@ -482,7 +482,7 @@ namespace GarviTor.Revo.DataProcessing
 				averageTranslation /= idxEnd - idxStart + 1;
 
 				Quaternion averageRotation = default;
-				if (!SystemQuaternionMaths.AverageQuaternion(quatsToAverage, ref averageRotation, ref errorMessage))
+				if (!SystemQuaternionMaths.AverageQuaternion(quatsToAverage, out averageRotation, out errorMessage))
 					return false;
 
 				// Indices are shifted by 1 and by the padded start, so they refer to points in the

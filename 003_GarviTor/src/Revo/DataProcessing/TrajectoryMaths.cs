@@ -250,8 +250,8 @@ namespace GarviTor.Revo.DataProcessing
 				var interpolationFactor = 0.0;
 				Interpolation.FindInterpolationPointInSortedArray(revoTimes,
 																  eventTime,
-																  ref newIndex,
-																  ref interpolationFactor,
+																  out newIndex,
+																  out interpolationFactor,
 																  ref lastIndex);
 				var indWithOffset = newIndex + indexOffset;
 				// The upper bound is Length - 1 because interpolation reads both this index and
@@ -1791,7 +1791,7 @@ namespace GarviTor.Revo.DataProcessing
 			QuaternionConversions.QuaternionFromRPH(originalPoint.Roll,
 													originalPoint.Pitch,
 													originalPoint.Heading,
-													ref scannerQuaternion);
+													out scannerQuaternion);
 
 			// Quaternion multiplication does not commute, so swapping these operands changes the
 			// rotated lever arm.
@@ -1828,7 +1828,7 @@ namespace GarviTor.Revo.DataProcessing
 			QuaternionConversions.QuaternionFromRPH(originalPoint.Roll,
 													originalPoint.Pitch,
 													originalPoint.Heading,
-													ref scannerQuaternion);
+													out scannerQuaternion);
 
 			if (!QuaternionLeverArms.RotateAndApplyLeverArms(originalPoint.XYZ,
 															 leverArms,
