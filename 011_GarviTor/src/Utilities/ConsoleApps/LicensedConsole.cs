@@ -125,7 +125,7 @@ namespace GarviTor.Utilities.ConsoleApps
         {
             // A new handler is built on every call, so each call runs a full check with nothing
             // cached between calls.
-            FeatureLicenceHandler lLicensor = new FeatureLicenceHandler(
+            Licensing.FeatureLicenceHandler lLicensor = new Licensing.FeatureLicenceHandler(
                 m_FeatureName,
                 m_FeatureDescription,
                 m_FeatureVersion,
