@@ -20,6 +20,7 @@ namespace GarviTor.WPF
             CultureUtilities.SetCulturesToEnglishGB();
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+            DispatcherUnhandledException += OnDispatcherUnhandledException;
 
             // Example: ApplicationFolderPaths "Tools\Viewer" with prefix "Viewer" gives
             // ...\GarviTor\Tools\Viewer\Exceptions\Viewer Exception Log.txt.

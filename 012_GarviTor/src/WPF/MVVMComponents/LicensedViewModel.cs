@@ -12,14 +12,14 @@ namespace GarviTor.WPF.MVVMComponents
     /// </summary>
     public abstract class LicensedViewModel : ViewModel
     {
-        protected readonly FeatureLicenceHandler m_LicenceHandler;
+        protected readonly GarviTor.Utilities.Licensing.FeatureLicenceHandler m_LicenceHandler;
         public string MessageTitleText { get; protected set; }
 
         public LicensedViewModel(string featureName, string featureDescription, string featureVersion,
            LicensingType.FNOServerTypes serverType, LicensingType.SecureAnchoringTypes anchorType, bool canCreateHostID, System.Windows.Style buttonStyle)
         {
             MessageTitleText = "GarviTor Utility";
-            m_LicenceHandler = new FeatureLicenceHandler
+            m_LicenceHandler = new GarviTor.Utilities.Licensing.FeatureLicenceHandler
                 (featureName, featureDescription, featureVersion, serverType, anchorType, canCreateHostID);
             // Must run before IsLicenceValid so the check reads the licence folder taken from
             // file, when one exists.
