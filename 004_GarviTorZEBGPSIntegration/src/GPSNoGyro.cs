@@ -187,8 +187,8 @@ namespace GarviTor.ZEB.GPSIntegration
             // The last argument, 59, is passed to the cross-correlation alongside the 60-sample
             // minimum checked above. m_GpsVelocity still contains -1 flags for bad fixes at this
             // point.
-            if (!CrossCorrelation.FindGpsToRevoDelay(m_GpsVelocity, m_ZebVelocity, ref m_TimeDelay, ref firstSignalOrder,
-                ref timeDelayMatchPercent, ref errorMessage, 59))
+            if (!CrossCorrelation.FindGpsToRevoDelay(m_GpsVelocity, m_ZebVelocity, out m_TimeDelay, out firstSignalOrder,
+                out timeDelayMatchPercent, out errorMessage, 59))
             {
                 errorMessage = "Cannot time align trajectories: " + errorMessage;
                 return false;
@@ -202,14 +202,14 @@ namespace GarviTor.ZEB.GPSIntegration
             // length shrinks by the delay before taking the minimum.
             switch (firstSignalOrder)
             {
-                case CrossCorrelation.SignalOrder.SignalAStartsFirst:
+                case CrossCorrelation.SignalOrder.RevoStartsFirst:
                     m_PointsInAlignedTrajectories = Math.Min(zebIpLength - m_TimeDelay, gpsIpLength);
                     break;
-                case CrossCorrelation.SignalOrder.SignalBStartsFirst:
+                case CrossCorrelation.SignalOrder.GPSStartsFirst:
                     m_PointsInAlignedTrajectories = Math.Min(zebIpLength, gpsIpLength - m_TimeDelay);
                     m_GpsStartedBeforeRevo = true;
                     break;
-                case CrossCorrelation.SignalOrder.SignalStartsEqual:
+                case CrossCorrelation.SignalOrder.Same:
                     m_PointsInAlignedTrajectories = Math.Min(zebIpLength, gpsIpLength);
                     break;
                 default:

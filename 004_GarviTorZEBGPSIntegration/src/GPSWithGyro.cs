@@ -212,14 +212,14 @@ namespace GarviTor.ZEB.GPSIntegration
                 //Get the heading delta from the ZEB orientation
                 if (!RevoTrajectoryRPHPoint.CreateDeltaHeading(m_ZebTrajectoryPoints.Select(x => x.Heading).ToArray(),
                                                               out var zebHeadingDelta,
-                                                              ref errorMessage))
+                                                              out errorMessage))
                 {
                     errorMessage = $"Cannot align trajectories: {errorMessage}";
                     return false;
                 }
 
                 //Resample down to 100Hz
-                if (!Interpolation.ResampleOnFixedX(m_ZebTrajectoryPoints.Skip(1).Select(x => ((RevoTrajectoryPoint)x).TimeStamp), zebHeadingDelta, 0.01, out var resampledZebDelta, ref errorMessage))
+                if (!Interpolation.ResampleOnFixedX(m_ZebTrajectoryPoints.Skip(1).Select(x => ((RevoTrajectoryPoint)x).TimeStamp), zebHeadingDelta, 0.01, out var resampledZebDelta, out errorMessage))
                 {
                     errorMessage = $"Cannot resample ZEB data to align trajectories: {errorMessage}";
                     return false;

@@ -523,7 +523,7 @@ namespace GarviTor.ZEB.GPSIntegration
             {
                 // GPS is passed first and ZEB second. The resulting transform is applied to the
                 // coarse ZEB trajectory below, so the argument order matters.
-                if (!DllWrapper.ICP2D(m_ShiftedGpsXValues, m_ShiftedGpsYValues, m_CoarseAlignedZebTrajectoryX, m_CoarseAlignedZebTrajectoryY,
+                if (!Spatial.PCL.DllWrapper.ICP2D(m_ShiftedGpsXValues, m_ShiftedGpsYValues, m_CoarseAlignedZebTrajectoryX, m_CoarseAlignedZebTrajectoryY,
                     m_IcpOptions, out m_ICPResults))
                 {
                     errorMessage = "ICP fine registration did not converge.";

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using GarviTor.DotSpatial.Projections;
 
 namespace GarviTor.ZEB.GPSIntegration
 {

@@ -118,6 +118,11 @@ namespace GarviTor.ZEB.GPSIntegration.Calibration
                 {
                     File.Delete(lastCalibrationFilePath);
                 }
+                catch (InvalidOperationException)
+                {
+                    // A calibration file that cannot be read as XML stays DidntLoad, and the
+                    // default is tried below.
+                }
             }
 
             // Reached only when the stored calibration was not returned, so DidntNeed remains only
