@@ -1,5 +1,6 @@
 using GarviTor.WPF.MVVMComponents;
 using GarviTor.WPF.Dialogues;
+using GarviTor.ScriptInstaller.Dialogues;
 using System.Windows;
 using System.Threading;
 using System.Security.Principal;
@@ -16,7 +17,7 @@ namespace GarviTor.ScriptInstaller.ViewModels
     {
         private static readonly ScriptInstallerAppInfo s_AppInfo = new ScriptInstallerAppInfo();
 
-        private readonly DialogueServices m_DialogueService = ApplicationDialogueService.AppDialogues;
+        private readonly DialogueServices m_DialogueService = ScriptInstallerDialogueServices.ScriptInstallerDialogues;
         
         public string ApplicationTitle => s_AppInfo.ApplicationScreenTitle;
 
