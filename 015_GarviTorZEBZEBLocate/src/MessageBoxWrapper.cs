@@ -8,11 +8,11 @@ namespace GarviTor.ZEB.ZEBLocate
     /// </summary>
     public static class InformationDialogue
     {
-        public static void Show(string message, string title, WPF.Dialogues.MessageType type)
+        public static void Show(string message, string title, global::GarviTor.WPF.Dialogues.MessageType type)
         {
             // Every information dialogue goes through this overload so the button style comes from
             // ZEBLocateWPFInfo.MessageButtonStyle rather than from each caller.
-            WPF.Dialogues.InformationDialogue.Show(message, title, type, ZEBLocateWPFInfo.MessageButtonStyle);
+            global::GarviTor.WPF.Dialogues.InformationDialogue.Show(message, title, type, ZEBLocateWPFInfo.MessageButtonStyle);
         }
     }
 
@@ -25,7 +25,7 @@ namespace GarviTor.ZEB.ZEBLocate
         {
             // The returned bool is passed straight through from the library dialogue, so its
             // meaning is whatever that dialogue reports.
-            return WPF.Dialogues.YesNoDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle);
+            return global::GarviTor.WPF.Dialogues.YesNoDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle);
         }
     }
 
@@ -38,7 +38,7 @@ namespace GarviTor.ZEB.ZEBLocate
         {
             // inputText is assigned by the library call; callers receive it unchanged, whatever
             // the return value is.
-            return WPF.Dialogues.TextInputDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle, initialText, out inputText);
+            return global::GarviTor.WPF.Dialogues.TextInputDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle, initialText, out inputText);
         }
     }
 
@@ -51,7 +51,7 @@ namespace GarviTor.ZEB.ZEBLocate
         {
             // options and initialSelection are forwarded untouched; no check is made here that the
             // selection appears in the list.
-            return WPF.Dialogues.ComboBoxDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle, options,
+            return global::GarviTor.WPF.Dialogues.ComboBoxDialogue.Show(message, title, ZEBLocateWPFInfo.MessageButtonStyle, options,
                 initialSelection, out selectedText);
         }
     }

@@ -47,7 +47,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                 NotifyPropertyChanged("GPSVelocityOrHeading");
                 NotifyPropertyChanged("ZEBVelocityOrHeading");
                 // Multiple alignment if main method chosen
-                if (newChoice == GpsAnalysisOptions.IntegrationType.GPSNoGyro) {
+                if (newChoice == GpsAnalysisOptions.IntegrationType.WithoutGyro) {
                     // Without a gyro, the steps cannot be chosen separately, so switching method
                     // while time alignment is on also turns coarse and fine on.
                     if (DoTimeAlignment) {
@@ -69,7 +69,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
 
         public bool SeparateAlignments
         {
-            get { return m_AnalysisOptions.GPSIntegrationMethod == GpsAnalysisOptions.IntegrationType.GPSWithGyro; }
+            get { return m_AnalysisOptions.GPSIntegrationMethod == GpsAnalysisOptions.IntegrationType.WithGyro; }
         }
 
         public bool DoTimeAlignment
@@ -81,7 +81,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                 NotifyPropertyChanged("DoTimeAlignment");
 
                 // If using included gyro, then time-align only has options out
-                if (m_AnalysisOptions.GPSIntegrationMethod == GpsAnalysisOptions.IntegrationType.GPSWithGyro) {
+                if (m_AnalysisOptions.GPSIntegrationMethod == GpsAnalysisOptions.IntegrationType.WithGyro) {
                     if (!value) {
                         if (DoCoarseAlignment) {
                             DoCoarseAlignment = false;
@@ -145,7 +145,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
         {
             get {
                 switch (m_AnalysisOptions.GPSIntegrationMethod) {
-                    case GpsAnalysisOptions.IntegrationType.GPSWithGyro:
+                    case GpsAnalysisOptions.IntegrationType.WithGyro:
                         return "GPS gyro heading";
                     default:
                         return "GPS velocity";
@@ -157,7 +157,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
         {
             get {
                 switch (m_AnalysisOptions.GPSIntegrationMethod) {
-                    case GpsAnalysisOptions.IntegrationType.GPSWithGyro:
+                    case GpsAnalysisOptions.IntegrationType.WithGyro:
                         return "ZEB delta heading";
                     default:
                         return "ZEB velocity";
@@ -488,7 +488,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
 
             // Any method other than the gyro method uses the no-gyro integrator.
             switch (m_AnalysisOptions.GPSIntegrationMethod) {
-                case GpsAnalysisOptions.IntegrationType.GPSWithGyro:
+                case GpsAnalysisOptions.IntegrationType.WithGyro:
                     m_GpsIntegrator = new GPSWithGyro();
                     break;
                 default:

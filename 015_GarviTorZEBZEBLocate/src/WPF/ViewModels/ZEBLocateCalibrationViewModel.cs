@@ -100,13 +100,13 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
             enforceCalibrationInput = false;
 
             // The good case - all parameters defined
-            if (lastLoadedStatus == GpsSystemCalibrationInfo.LoadStatus.FullyDefined)
+            if (lastLoadedStatus == GpsSystemCalibrationInfo.LoadStatus.FullyLoaded)
             {
                 return;
             }
             // A partly defined last calibration does not fall through to the defaults check; the
             // user just completes its missing parameters.
-            if (lastLoadedStatus == GpsSystemCalibrationInfo.LoadStatus.SomeUndefined)
+            if (lastLoadedStatus == GpsSystemCalibrationInfo.LoadStatus.PartlyLoaded)
             {
                  m_DialogueService.ShowInformationDialogue(
                             "Last used calibration not fully loaded." + Environment.NewLine +
@@ -121,11 +121,11 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
             string prefixMessage = "";
             switch (lastLoadedStatus)
             {
-                case GpsSystemCalibrationInfo.LoadStatus.FileNotFound:
+                case GpsSystemCalibrationInfo.LoadStatus.DoesntExist:
                     prefixMessage = "Previous calibration not found";
                     break;
 
-                case GpsSystemCalibrationInfo.LoadStatus.UnableToLoad:
+                case GpsSystemCalibrationInfo.LoadStatus.DidntLoad:
                     prefixMessage = "Previous calibration wouldn't load";
                     break;
             }
@@ -134,21 +134,21 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
             // Prompt for defaults, or additional parameters if calibrbation loaded but some parameters undefined
             switch (defaultLoadedStatus)
             {
-                case GpsSystemCalibrationInfo.LoadStatus.FileNotFound:
+                case GpsSystemCalibrationInfo.LoadStatus.DoesntExist:
                     {
                         string message = string.IsNullOrEmpty(prefixMessage) ? "Factory defaults don't exist - copy file?" :
                             string.Format("{0} and factory defaults don't exist - copy file?", prefixMessage);
                         RequestDefaultsLoadOrEntry(message, out enforceCalibrationInput);
                         break;
                     }
-                case GpsSystemCalibrationInfo.LoadStatus.UnableToLoad:
+                case GpsSystemCalibrationInfo.LoadStatus.DidntLoad:
                     {
                         string message = string.IsNullOrEmpty(prefixMessage) ? "Factory defaults wouldn't load - copy file?" :
                                      string.Format("{0} and factory defaults wouldn't load - copy file?", prefixMessage);
                         RequestDefaultsLoadOrEntry(message, out enforceCalibrationInput);
                         break;
                     }
-                case GpsSystemCalibrationInfo.LoadStatus.SomeUndefined:
+                case GpsSystemCalibrationInfo.LoadStatus.PartlyLoaded:
                     {
                         // We have some defaults loaded, just request additional parameters
                         m_DialogueService.ShowInformationDialogue("Factory defaults loaded but some data missing." +

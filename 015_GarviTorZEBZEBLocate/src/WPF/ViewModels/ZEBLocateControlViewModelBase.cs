@@ -15,9 +15,7 @@ using GarviTor.WPF.DragDrop;
 using GarviTor.WPF.MVVMComponents;
 using GarviTor.ZEB.GPSIntegration;
 using GarviTor.ZEB.GPSIntegration.Calibration;
-using GarviTor.ZEB.GPSIntegration.CommonTypes;
 using GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers;
-using GarviTor.ZEB.ZEBLocate.WPF.Environment.StatusMonitoring;
 
 namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
 {
@@ -514,14 +512,14 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
 
         /// <summary>
         /// The estimation type appears in the view as its description text. The local starts as
-        /// TranslationAndRotation and is passed by ref for the lookup to overwrite.
+        /// SVD and is passed by ref for the lookup to overwrite.
         /// </summary>
         public string SelectedEstimationMethod
         {
             get { return (m_EditingIcpOptions.TransformationEstimation).Description(); }
             set
             {
-                EstimationType est = EstimationType.TranslationAndRotation;
+                EstimationType est = EstimationType.SVD;
                 value.EnumValueFromDescription(ref est);
                 m_EditingIcpOptions.TransformationEstimation = est;
                 NotifyPropertyChanged("SelectedEstimationMethod");
@@ -589,7 +587,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
         }
     }
 
-    public abstract class ZEBLocateLicensedViewModel : LicensedViewModel
+    public abstract class ZEBLocateLicensedViewModel : Licensing.Utilities.LicensedViewModel
     {
         public ZEBLocateLicensedViewModel(ApplicationLicenceInfo applicationLicenceInfo, string messageTitleText) :
             base(applicationLicenceInfo, messageTitleText, ZEBLocateWPFInfo.MessageButtonStyle) { }
