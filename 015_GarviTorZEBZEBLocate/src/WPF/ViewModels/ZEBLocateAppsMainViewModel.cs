@@ -46,7 +46,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
         public abstract string ApplicationTitle { get; }
         public abstract string VersionNumber { get; }
 
-        public ZEBLocateControlViewModel ZebLocateControlVM { get; protected set; }
+        public ZEBLocateControlViewModelBase ZebLocateControlVM { get; protected set; }
         public ZEBLocateCalibrationViewModel ZebLocateCalibrationVM { get; private set; }
 
         public ZEBLocateOptionsViewModel ZebLocateOptionsVM { get; private set; }
