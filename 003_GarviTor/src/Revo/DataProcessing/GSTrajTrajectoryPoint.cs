@@ -66,7 +66,7 @@ namespace GarviTor.Revo.DataProcessing
         public override RevoTrajectoryPoint TransformPoint(Matrix<double> transformationMatrix, Quaternion rotation)
         {
             var moved = base.TransformPoint(transformationMatrix, rotation);
-            var q = rotation * Pose;
+            var q = moved.Pose;
             var axis = Vector3.Normalize(new Vector3(q.X, q.Y, q.Z));
             QuaternionConversions.RPHFromQuaternions(q, out var roll, out var pitch, out var heading);
             const double toRadians = Math.PI / 180d;

@@ -1,6 +1,5 @@
 using System.Windows;
 using GarviTor.WPF.Dialogues.ViewModels;
-using GarviTor.WPF.Dialogues.Views;
 
 namespace GarviTor.WPF.Dialogues
 {
@@ -38,19 +37,7 @@ namespace GarviTor.WPF.Dialogues
         /// </summary>
         public bool ShowYesNoDialogue(string message, string title, string yesText, string noText)
         {
-            var dialogueVM = new YesNoDialogueViewModel(message, title, m_ButtonStyle, yesText, noText, m_NoButtonStyle);
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                var window = new YesNoDialogueView
-                {
-                    WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                    Topmost = true,
-                    DataContext = dialogueVM,
-                    ShowInTaskbar = false
-                };
-                window.ShowDialog();
-            });
-            return dialogueVM.Result;
+            return YesNoDialogue.Show(new YesNoDialogueViewModel(message, title, m_ButtonStyle, yesText, noText, m_NoButtonStyle));
         }
 
         public void ShowInformationDialogue(string message, string title) => ShowInformationDialogue(message, title, MessageType.Information);

@@ -17,7 +17,11 @@ namespace GarviTor.WPF.Dialogues
         public static bool Show(string message, string title, Style buttonStyle)
         {
             // Created outside the dispatcher call so Result can be read after Invoke returns.
-            var dialogueVM = new YesNoDialogueViewModel(message, title, buttonStyle);
+            return Show(new YesNoDialogueViewModel(message, title, buttonStyle));
+        }
+
+        internal static bool Show(YesNoDialogueViewModel dialogueVM)
+        {
             Application.Current.Dispatcher.Invoke(new System.Action(() =>
             {
                 var window = new YesNoDialogueView
