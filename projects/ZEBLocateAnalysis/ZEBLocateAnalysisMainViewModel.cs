@@ -14,24 +14,33 @@ namespace GarviTor.ZEB.ZEBLocate.Analysis
             : base(new LocateToolInfo(), ZEBLocateAnalysisApplicationInfo.ApplicationTitle)
         {
             ZebLocateICPOptionsVM = new ZEBLocateICPOptionsViewModel(MessageTitleText);
-            var analyzeVM = new ZEBLocateAnalyzeViewModel(MessageTitleText, m_LicenceHandler,
+            ZebLocateControlVM = new ZEBLocateAnalyzeViewModel(MessageTitleText, m_LicenceHandler,
                 ZebLocateCalibrationVM.CurrentCalibration, ZebLocateOptionsVM.CurrentOptions, ZebLocateICPOptionsVM.CurrentOptions);
-            ZebLocateControlVM = analyzeVM;
-
-            // Leaving the options tab passes the ICP options on, as the base does for the GPS options.
-            PropertyChanged += (sender, e) =>
-            {
-                if (e.PropertyName == nameof(OptionsTabActive) && !OptionsTabActive)
-                {
-                    ZebLocateICPOptionsVM.CanSwitchViews();
-                    analyzeVM.CurrentIcpOptions = ZebLocateICPOptionsVM.CurrentOptions;
-                }
-            };
         }
 
         public ZEBLocateICPOptionsViewModel ZebLocateICPOptionsVM { get; private set; }
 
         public override string ApplicationTitle => ZEBLocateAnalysisApplicationInfo.ApplicationTitle;
         public override string VersionNumber => Assembly.GetEntryAssembly().GetName().Version.ToString(3);
+
+        /// <summary>
+        /// The ICP options share the options tab: unsaved ICP edits that the user keeps hold the tab,
+        /// as the GPS options' do, and otherwise the ICP options are passed on with them.
+        /// </summary>
+        protected override bool CanSwitchFromOptionsTab()
+        {
+            if (OptionsTabActive)
+            {
+                if (ZebLocateICPOptionsVM.CanSwitchViews())
+                {
+                    ((ZEBLocateAnalyzeViewModel)ZebLocateControlVM).CurrentIcpOptions = ZebLocateICPOptionsVM.CurrentOptions;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            return base.CanSwitchFromOptionsTab();
+        }
     }
 }

@@ -35,7 +35,8 @@ namespace GarviTor.WPF.DragDrop
 
         private static void OnDrop(object sender, DragEventArgs e)
         {
-            if (e.Data.GetData(DataFormats.FileDrop) is string[] filePaths && sender is DependencyObject element)
+            // A disabled element takes no drops.
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] filePaths && sender is UIElement { IsEnabled: true } element)
                 GetFileDragDropTarget(element)?.OnFileDrop(sender, filePaths);
         }
     }

@@ -162,7 +162,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
             return true;
         }
 
-        private bool CanSwitchFromOptionsTab()
+        protected virtual bool CanSwitchFromOptionsTab()
         {
             if (OptionsTabActive)
             {
