@@ -3,8 +3,9 @@
 // reads and writes real, uncompressed LAS files: versions 1.0 to 1.4, point data formats 0 to 10,
 // the public header block, variable length records, user data, scale and offset, extra bytes.
 // LASzip compression is NOT rebuilt: a writer asked to compress stores plain LAS records (which
-// this reader reads back), and a truly LASzip-compressed file is refused: laszip_open_reader
-// returns 1, the header keeps no points and laszip_get_error says why. No point is ever misread.
+// this reader reads back), and a truly LASzip-compressed file (or one that is not LAS) is refused:
+// laszip_open_reader throws with the reason, which laszip_get_error also gives, so a caller that
+// catches exceptions reports the failure instead of an empty cloud. No point is ever misread.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -134,7 +135,8 @@ namespace laszip.net
                 {
                     // Refused: its points are not read, so none can be misread.
                     header = new laszip_header();
-                    return Fail("The file holds LASzip-compressed points, which this laszip.net stand-in cannot decompress.");
+                    Fail("The file holds LASzip-compressed points, which this laszip.net stand-in cannot decompress.");
+                    throw new NotSupportedException(m_Error);
                 }
                 header = read;
                 point = new laszip_point();
@@ -143,7 +145,8 @@ namespace laszip.net
             catch (Exception ex) when (ex is IOException || ex is InvalidDataException)
             {
                 header = new laszip_header();
-                return Fail("Not a readable LAS file (" + ex.Message + ").");
+                Fail("Not a readable LAS file (" + ex.Message + ").");
+                throw new InvalidDataException(m_Error, ex);
             }
         }
 

@@ -427,8 +427,8 @@ namespace GarviTor.Spatial.DataStructures
                 new double[] { transformationMatrix[1, 0], transformationMatrix[1, 1], transformationMatrix[1, 2] },
                 new double[] { transformationMatrix[2, 0], transformationMatrix[2, 1], transformationMatrix[2, 2] });
             // Only the upper-left 3x3 is used for the position. The orientation rotation is taken
-            // from the full matrix and normalized.
-            var rotation = QuaternionConversions.MathNetQuaternionSystemNumericsQuaternion(QuaternionConversions.QuaternionFrom4x4TransformationMatrix(transformationMatrix)).Normalized;
+            // from the inverse, as StaticPoint and TxtFileHandler take it, and normalized.
+            var rotation = QuaternionConversions.MathNetQuaternionSystemNumericsQuaternion(QuaternionConversions.QuaternionFrom4x4TransformationMatrix(transformationMatrix.Inverse())).Normalized;
             var translation = DoubleVector.Build.DenseOfArray(new double[] { transformationMatrix[0, 3], transformationMatrix[1, 3], transformationMatrix[2, 3] });
 
             var position = DoubleVector.Build.DenseOfArray(new double[] { X, Y, Z });

@@ -1120,11 +1120,19 @@ namespace GarviTor.Spatial.LASZ
                 lasWriter.laszip_clean();
 
                 ushort sourceID = 0;
+                laszip.net.laszip_header fileScaling = null;
                 // The header callback runs before any point is read. It records the file source ID
                 // used for all rewritten points and sets the writer header from the given extents.
+                // The writer header is built on the reader's header object, so the file's scales
+                // and offsets are kept first for the coordinates that are not in memory.
                 Func<laszip.net.laszip_header, string> onHeaderRead = ((lasHeader) =>
                 {
                     sourceID = lasHeader.file_source_ID;
+                    fileScaling = new laszip.net.laszip_header
+                    {
+                        x_scale_factor = lasHeader.x_scale_factor, y_scale_factor = lasHeader.y_scale_factor, z_scale_factor = lasHeader.z_scale_factor,
+                        x_offset = lasHeader.x_offset, y_offset = lasHeader.y_offset, z_offset = lasHeader.z_offset,
+                    };
                     if (!SetLASZFileHeader(lasWriter, (uint)numberOfPointsToWrite, lasHeader, 
                         extents, updateOffsets, out var err))
                         return err;
@@ -1154,9 +1162,9 @@ namespace GarviTor.Spatial.LASZ
                             var point = lasReader.point;
                             if (j >= curPointIndex)
                             {
-                                var curXValue = xValuesInMemory ? pointCloudData.XValues[curPointIndex] : point.X;
-                                dY = yValuesInMemory ? pointCloudData.YValues[curPointIndex] : point.Y;
-                                dX = zValuesInMemory ? pointCloudData.ZValues[curPointIndex] : point.Z;
+                                var curXValue = xValuesInMemory ? pointCloudData.XValues[curPointIndex] : LasLazUtilities.XFromPoint(point, fileScaling);
+                                dY = yValuesInMemory ? pointCloudData.YValues[curPointIndex] : LasLazUtilities.YFromPoint(point, fileScaling);
+                                dX = zValuesInMemory ? pointCloudData.ZValues[curPointIndex] : LasLazUtilities.ZFromPoint(point, fileScaling);
                                 curIntensityValue = intensityValuesInMemory ? pointCloudData.Intensity[curPointIndex] : point.intensity;
                                 curGpsTime = gpsTimeValuesInMemory ? pointCloudData.GpsTime[curPointIndex] : point.gps_time;
                                 curRGB = rgbValuesInMemory ? pointCloudData.RGB[curPointIndex] : point.rgb;

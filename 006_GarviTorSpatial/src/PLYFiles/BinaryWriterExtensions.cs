@@ -22,8 +22,8 @@ namespace GarviTor.Spatial.PLYFiles
 
 		public static void WriteHeaderLine(this BinaryWriter writer, string line)
 		{
-			// Each header line ends with a lone carriage return, with no line feed.
-			writer.Write(Encoding.ASCII.GetBytes(line + "\r"));
+			// Each header line ends with a line feed.
+			writer.Write(Encoding.ASCII.GetBytes(line + "\n"));
 		}
 	}
 }

@@ -84,7 +84,7 @@ namespace GarviTor.Spatial.PLYFiles
 
 				// Check Binary Little Endian
 				line = reader.ReadLine();
-				if (line == null || line != s_BinaryLittleEndian)
+				if (line == null || line != string.Format("{0} {1} {2}", s_FormatTag, s_BinaryLittleEndian, s_FormatVersio))
 				{
 					HeaderReadError = "Only binary little endian PLY files currently supported.";
 					return false;
@@ -479,15 +479,15 @@ namespace GarviTor.Spatial.PLYFiles
 		{
 			foreach (PlyElement element in Elements)
 			{
-				// preserve the columnar data ordering
-				int elementRow = 0;
-				// elementRow keeps counting across properties, so a data list shared by several
-				// properties is read in interleaved order.
+				// preserve the columnar data ordering: each data list keeps its own row, so a data
+				// list shared by several properties is read in interleaved order.
+				var elementRows = new Dictionary<IList, int>();
 				for (uint i = 0; i < element.Size; i++)
 				{
 					foreach (PlyProperty property in element.Properties)
 					{
 						IList dataList = m_DataTable[MakeKey(element.Name, property.Name)];
+						elementRows.TryGetValue(dataList, out int elementRow);
 						if (property.IsList)
 						{
 							IList sublist = (IList)dataList[elementRow];
@@ -511,7 +511,7 @@ namespace GarviTor.Spatial.PLYFiles
 						{
 							writer.WriteDataType(dataList[elementRow]);
 						}
-						elementRow++;
+						elementRows[dataList] = elementRow + 1;
 					}
 				}
 			}
@@ -520,7 +520,7 @@ namespace GarviTor.Spatial.PLYFiles
 		public void WriteHeader(BinaryWriter writer)
 		{
 			writer.WriteHeaderLine(s_PlyFirstLine);
-			writer.WriteHeaderLine(s_BinaryLittleEndian);
+			writer.WriteHeaderLine(string.Format("{0} {1} {2}", s_FormatTag, s_BinaryLittleEndian, s_FormatVersio));
 			foreach (string comment in Comments)
 			{
 				writer.WriteHeaderLine(string.Format("{0} {1}", s_CommentTag, comment));

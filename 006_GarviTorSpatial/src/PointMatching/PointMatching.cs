@@ -95,10 +95,6 @@ namespace GarviTor.Spatial.PointMatching
 			double[,] referenceControlPointDistances = DistancesBetweenPoints(m_ReferenceControlPoints);
 			double[,] comparisonControlPointDistances = DistancesBetweenPoints(m_ComparisonControlPoints);
 
-			// The results of these two calls are not used.
-			AnglesBetweenAllVectors(m_ReferenceControlPoints);
-			AnglesBetweenAllVectors(m_ComparisonControlPoints);
-
 			bool matchCountFound = false;
 			while (!matchCountFound)
 			{

@@ -75,7 +75,9 @@ namespace GarviTor.DotSpatial.Utilities.NMEAUtilites
             }
             sentences = llaPoints.Zip(times, (lla, time) =>
             {
-                var day = ((time % s_SecondsInADay) + s_SecondsInADay) % s_SecondsInADay;
+                // Rounded to whole milliseconds before the split, so no time is written as 60 s.
+                var rounded = Math.Round(time * 1000) / 1000;
+                var day = ((rounded % s_SecondsInADay) + s_SecondsInADay) % s_SecondsInADay;
                 var hours = (int)(day / 3600);
                 var minutes = (int)(day % 3600 / 60);
                 var body = string.Format(CultureInfo.InvariantCulture, "GPGGA,{0:00}{1:00}{2:00.000},{3},{4},{5},{6},1,00,0.0,{7:0.000},M,0.0,M,,",

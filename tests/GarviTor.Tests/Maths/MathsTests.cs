@@ -86,6 +86,13 @@ namespace GarviTor.Tests.Maths
         }
 
         [Fact]
+        public void ClosestPointIsAnIndexIntoTheUnsortedInput()
+        {
+            Assert.True(CollectionSearches.FindClosestPointInArray(new[] { 5.0, 1.0, 3.0 }, 4.9, out var index));
+            Assert.Equal(0, index);
+        }
+
+        [Fact]
         public void InterpolatedAnglesTakeTheShortWayRoundTheWrap()
         {
             Assert.Equal(-175.0, Interpolation.InterpolatePlusMinus180Angle(170, -160, 0.5), 9);
@@ -112,11 +119,11 @@ namespace GarviTor.Tests.Maths
         [Fact]
         public void PercentilesInterpolateTheSortedData()
         {
-            var data = new List<double> { 4, 1, 3, 2 };
+            var data = new List<double> { 5, 1, 4, 2, 3 };
             Assert.True(Statistics.Percentile(data, 50, out var median));
             Assert.Equal(3.0, median);
             Assert.True(Statistics.PercentileSortedData(new[] { 0.0, 10.0, 20.0, 30.0, 40.0 }, 30, out var p30));
-            Assert.Equal(15.0, p30, 9);
+            Assert.Equal(12.0, p30, 9);
             Assert.False(Statistics.PercentileSortedData(data, 101, out _));
         }
 
@@ -155,6 +162,8 @@ namespace GarviTor.Tests.Maths
             Assert.Equal(51.508333333, degrees, 8);
             Assert.True(Angles.DegMinSecToDecimalDegrees("12.3045", out degrees));
             Assert.Equal(12 + 30 / 60.0 + 45 / 3600.0, degrees, 8);
+            Assert.True(Angles.DegMinSecToDecimalDegrees("-12.3045", out degrees));
+            Assert.Equal(-(12 + 30 / 60.0 + 45 / 3600.0), degrees, 8);
             Assert.False(Angles.DegMinSecToDecimalDegrees("x.30", out _));
 
             Assert.Equal(-170.0, Angles.CoerceAngleTo180(190), 9);

@@ -98,6 +98,11 @@ namespace GarviTor.Tests.Projections
                 Assert.Equal(positions[i].Altitude, fix.Item1.LLA.Altitude, 3);
             }
             Assert.False(NmeaSentences.CreateGPGGAFromLLAT(positions, times.Take(1).ToList(), out _, out _));
+
+            // Times a hair before a whole minute or day roll over instead of showing 60 s.
+            Assert.True(NmeaSentences.CreateGPGGAFromLLAT(positions, new List<double> { 3659.9999999, 86399.9996 }, out sentences, out error), error);
+            Assert.StartsWith("$GPGGA,010100.000,", sentences[0]);
+            Assert.StartsWith("$GPGGA,000000.000,", sentences[1]);
         }
     }
 }

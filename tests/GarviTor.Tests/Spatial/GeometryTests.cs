@@ -25,7 +25,7 @@ namespace GarviTor.Tests.Spatial
     {
         private static readonly GeoXYZDataPoint[] s_ControlPoints =
         {
-            new GeoXYZDataPoint(0, 1, 0), new GeoXYZDataPoint(10, 0, 1), new GeoXYZDataPoint(3, 7, 2),
+            new GeoXYZDataPoint(0, 0, 0), new GeoXYZDataPoint(10, 0, 1), new GeoXYZDataPoint(3, 7, 2),
             new GeoXYZDataPoint(-4, 5, 0.5), new GeoXYZDataPoint(6, -8, 3), new GeoXYZDataPoint(1, 2, 9),
         };
 
@@ -202,10 +202,10 @@ namespace GarviTor.Tests.Spatial
             var points = Enumerable.Range(0, 101).Select(i => new PointCloudPoint(i, -i, i * 2, 0, 0, 0, 0)).ToList();
 
             Assert.True(CloudBoundsCalculator.GetBounds(points, 10, out var bounds, out var error), error);
-            Assert.Equal(10.1, bounds.XMin, 9);
-            Assert.Equal(90.9, bounds.XMax, 9);
-            Assert.Equal(-89.9, bounds.YMin, 9);
-            Assert.Equal(20.2, bounds.ZMin, 9);
+            Assert.Equal(10, bounds.XMin, 9);
+            Assert.Equal(90, bounds.XMax, 9);
+            Assert.Equal(-90, bounds.YMin, 9);
+            Assert.Equal(20, bounds.ZMin, 9);
 
             Assert.False(CloudBoundsCalculator.GetBounds(new List<PointCloudPoint>(), 10, out _, out error));
             Assert.Equal("No cloud points provided for bounds calculation.", error);
@@ -274,22 +274,29 @@ namespace GarviTor.Tests.Spatial
             ply.Comments.Add("written by a test");
             var xyz = new List<float> { 1, 2, 3, 4, 5, 6 };
             Assert.True(ply.AddElementProperties("vertex", new List<string> { "x", "y", "z" }, xyz, out var error), error);
+            var intensity = new List<ushort> { 7, 8 };
+            Assert.True(ply.AddElementProperties("vertex", "intensity", intensity, out error), error);
             var faces = new List<List<int>> { new List<int> { 0, 1, 0 } };
             Assert.True(ply.AddListPropertyToElement("face", "vertex_indices", faces, typeof(byte), out error), error);
             var stream = new MemoryStream();
             ply.WriteFile(new BinaryWriter(stream));
+
+            Assert.StartsWith("ply\nformat binary_little_endian 1.0\ncomment written by a test\n", System.Text.Encoding.ASCII.GetString(stream.ToArray()));
 
             stream.Position = 0;
             var read = new PlyFile(stream);
             Assert.Null(read.HeaderReadError);
             Assert.Equal(new[] { "written by a test" }, read.Comments);
             var readXyz = new List<float>();
+            var readIntensity = new List<ushort>();
             var readFaces = new List<List<int>>();
             Assert.True(read.ConfigureReadOfPropertiesFromElement("vertex", new List<string> { "x", "y", "z" }, readXyz, out error), error);
+            Assert.True(read.ConfigureReadOfPropertiesFromElement("vertex", "intensity", readIntensity, out error), error);
             Assert.True(read.ConfigureReadOfListPropertyFromElement("face", "vertex_indices", readFaces, out error), error);
             Assert.False(read.ConfigureReadOfPropertiesFromElement("vertex", "x", new List<double>(), out _));
             Assert.True(read.ReadRequestedData(out error), error);
             Assert.Equal(xyz, readXyz);
+            Assert.Equal(intensity, readIntensity);
             Assert.Equal(new[] { 0, 1, 0 }, readFaces.Single());
 
             Assert.Equal("PLY file header error: File does not appear to be PLY file.", new PlyFile(new MemoryStream(new byte[] { 65, 10 })).HeaderReadError);
@@ -312,6 +319,19 @@ namespace GarviTor.Tests.Spatial
             // Undoing the pose moves its own position to the origin.
             var origin = Transformations.CreateInvertedTransformationMatrix(pose) * Vector<double>.Build.DenseOfArray(new[] { pose.X, pose.Y, pose.Z, 1 });
             Assert.Equal(0, origin.SubVector(0, 3).L2Norm(), 6);
+        }
+
+        [Fact]
+        public void TransformingAPoseTurnsItsPositionAndHeadingTogether()
+        {
+            var quarterTurn = Matrix<double>.Build.DenseOfArray(new double[,] { { 0, -1, 0, 0 }, { 1, 0, 0, 0 }, { 0, 0, 1, 0 }, { 0, 0, 0, 1 } });
+            var pose = quarterTurn * new PoseData(1, 0, 0, 0, 0, 0, true);
+
+            Assert.Equal(0, pose.X, 9);
+            Assert.Equal(1, pose.Y, 9);
+            Assert.Equal(90, pose.Heading.Value, 6);
+            Assert.Equal(Math.Sqrt(0.5), Math.Abs(pose.QZ.Value), 6);
+            Assert.Equal(Math.Sign(pose.QW.Value), Math.Sign(pose.QZ.Value));
         }
     }
 }

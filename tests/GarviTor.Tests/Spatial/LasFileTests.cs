@@ -70,6 +70,13 @@ namespace GarviTor.Tests.Spatial
             File.WriteAllBytes(laz, bytes);
             Assert.False(LASZFileReadWrite.IsValidLasFile(laz, out _));
             Assert.False(LASZFileReadWrite.ReadLASZFile(laz, out List<PointCloudPoint> _, out _, out _));
+            // The refusal reaches every reader as a failure with its reason.
+            Assert.False(LASZFileReadWrite.ReadLASZFile(laz, new ThreeDRange(0, 1000, 0, 1000, 0, 1000), new byte[0], out _, out _, out _, out error));
+            Assert.NotEmpty(error);
+            Assert.False(LASZFileReadWrite.ReadLASZFileToOctree(laz, 4, out _, out _, out error));
+            Assert.False(LASZFileReadWrite.ReadAndWritePointsToLASZFile(laz, folder.File("copy.las"), (i, p) => p, false, out error));
+            Assert.False(File.Exists(folder.File("copy.las")));
+            Assert.False(LASZFileReadWrite.ReadSplitAndWrite(laz, new List<Tuple<string, double, double>> { Tuple.Create(folder.File("part.las"), 0.0, 1.0) }, null, out error));
             Assert.False(LASZFileReadWrite.IsValidLasFile(folder.File("missing.las"), out error));
         }
 
@@ -138,6 +145,20 @@ namespace GarviTor.Tests.Spatial
 
             Assert.False(LASZFileReadWrite.ReadTransformAndWritePointsToLASZFile(path, output, Matrix<double>.Build.DenseIdentity(3), out error));
             Assert.Equal("Transformation matrix invalid.", error);
+        }
+
+        [Fact]
+        public void ModifiedPointsKeepTheFileCoordinatesThatAreNotInMemory()
+        {
+            using var folder = new TempFolder();
+            var path = WriteCloud(folder, "cloud.las");
+            var cloud = new PointCloudData { XValues = Points().Select(p => p.X + 1000).ToArray(), YValues = new double[0], ZValues = Points().Select(p => p.Z).ToArray() };
+            var output = folder.File("modified.las");
+
+            Assert.True(LASZFileReadWrite.ReadWriteModifiedPointsToLASZFile(path, output, cloud, new ThreeDRange(1000, 1200, 0, 300, 0, 20), new[] { 1, 4 }, out var error), error);
+            Assert.True(LASZFileReadWrite.ReadLASZFile(output, out List<PointCloudPoint> written, out _, out error), error);
+            Assert.Equal(new[] { 1101.5, 1104.5 }, written.Select(p => Math.Round(p.X, 3)));
+            Assert.Equal(new[] { 199.25, 196.25 }, written.Select(p => Math.Round(p.Y, 3)));
         }
 
         [Fact]

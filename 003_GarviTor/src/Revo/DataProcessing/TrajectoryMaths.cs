@@ -1786,7 +1786,7 @@ namespace GarviTor.Revo.DataProcessing
 												  out XYZRPHPoint offsetPoint,
 												  out string errorMessage)
 		{
-			// The quaternion is filled in by reference from roll, pitch and heading.
+			// The quaternion is made from roll, pitch and heading.
 			var scannerQuaternion = default(System.Numerics.Quaternion);
 			QuaternionConversions.QuaternionFromRPH(originalPoint.Roll,
 													originalPoint.Pitch,

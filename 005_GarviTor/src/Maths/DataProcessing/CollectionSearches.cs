@@ -20,9 +20,12 @@ namespace GarviTor.Maths.DataProcessing
         public static bool FindClosestPointInArray(double[] arrayToSearch, double targetValue, out int indexOfClosestValue)
         {
             int lToSkip = 0;
-            // The sort only orders a copy, so the index returned is a position in the sorted
-            // sequence and not in arrayToSearch.
-            return CollectionSearches.FindClosestPointInSortedArray(arrayToSearch.OrderBy(x => x), targetValue, out indexOfClosestValue, ref lToSkip);
+            // The search runs on a sorted copy; its position is mapped back to arrayToSearch.
+            var order = Enumerable.Range(0, arrayToSearch.Length).OrderBy(i => arrayToSearch[i]).ToArray();
+            if (!CollectionSearches.FindClosestPointInSortedArray(order.Select(i => arrayToSearch[i]), targetValue, out indexOfClosestValue, ref lToSkip))
+                return false;
+            indexOfClosestValue = order[indexOfClosestValue];
+            return true;
         }
 
         /// <summary>

@@ -35,9 +35,9 @@ namespace GarviTor.Maths.Statistics
             }
 
             var N = data.Count();
-            // The position is N * p / 100, interpolated between neighbours. For example, N = 4 and
-            // p = 50 give x = 2, so the result is data[2].
-            var x = N * percentage * 0.01;
+            // The position is (N - 1) * p / 100 on the 0-based data, interpolated between
+            // neighbours. For example, N = 5 and p = 50 give x = 2, so the result is data[2].
+            var x = (N - 1) * percentage * 0.01;
             if (x <= 0)
             {
                 percentile = data[0];

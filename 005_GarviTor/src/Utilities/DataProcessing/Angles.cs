@@ -112,9 +112,9 @@ namespace GarviTor.Utilities.DataProcessing
             if (!int.TryParse(degMinSec.Substring(dotIndex + 1, remainingMinuteDigits), out minutes))
                 return false;
 
-            // Minutes are added with the same sign as the degrees. For negative degrees this moves
-            // toward zero instead of away from it.
-            decDegrees += (decimal)minutes * s_AngleMinutesScalor;
+            // Minutes and seconds take the sign of the degrees, so "-12.30" gives -12.5.
+            decimal sign = degMinSec.StartsWith("-") ? -1 : 1;
+            decDegrees += sign * minutes * s_AngleMinutesScalor;
 
             if (degMinSec.Length <= dotIndex + 3)
             {
@@ -138,7 +138,7 @@ namespace GarviTor.Utilities.DataProcessing
             if (!decimal.TryParse(seconds.Insert(2, "."), out remainingSeconds))
                 return false;
 
-            decDegrees += remainingSeconds * s_AngleSecondsScalor;
+            decDegrees += sign * remainingSeconds * s_AngleSecondsScalor;
             decimalDegrees = (double)decDegrees;
 
             return true;

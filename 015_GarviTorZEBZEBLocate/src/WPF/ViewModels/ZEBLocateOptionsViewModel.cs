@@ -102,7 +102,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
 
         /// <summary>
         /// The fixed height is offered only when the height type can be chosen at all and the
-        /// user-defined ellipsoidal type is selected.
+        /// ellipsoidal height type is selected.
         /// </summary>
         public bool UserDefinedZAllowed => HeightTypeSelectable && m_EditingOptions.ExportHeightType == HeightType.Ellipsoidal;
         public bool HeightTypeSelectable => m_EditingOptions.IsNMEA;
