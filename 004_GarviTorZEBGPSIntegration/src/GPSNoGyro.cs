@@ -493,8 +493,10 @@ namespace GarviTor.ZEB.GPSIntegration
             m_ICPResults = bestICPResults;
 
             // Prints the lag as m_TimeDelay + bestShiftIterCount / 100. For example, a delay of 12
-            // and a best shift of -37 gives "11.63s".
-            string dataString = $"Final time alignment offset = {(m_TimeDelay + (bestShiftIterCount * 1.0 / 100.0))}s";
+            // and a best shift of -37 gives "11.63s". The shift moves the ZEB samples later, so it
+            // shortens the lead when the GPS started first: a delay of 8 and a shift of 35 give 7.65s.
+            var bestShiftSeconds = bestShiftIterCount * 1.0 / 100.0;
+            string dataString = $"Final time alignment offset = {m_TimeDelay + (m_GpsStartedBeforeRevo ? -bestShiftSeconds : bestShiftSeconds)}s";
             if (m_GpsStartedBeforeRevo)
             {
                 dataString += " GPS started before ZEB";

@@ -257,7 +257,13 @@ namespace GarviTor.ZEB.GPSIntegration
                 //Log the time alignment offset
                 m_ProcessingInformation.AppendLine($"Time alignment offset = {m_TimeDelay} with percentage match = {percentage:0.0}");
 
-                //Trim the ZEB data if the m_TimeDelay is non-zero
+                //GPS index i pairs with ZEB pose i + m_TimeDelay. A positive delay trims the ZEB poses
+                //before the GPS starts; a negative one (GPS first) leaves out the GPS points before
+                //the ZEB starts
+                if (m_TimeDelay < 0)
+                {
+                    m_GpsTrajectoryPoints = m_GpsTrajectoryPoints.Where(x => x.GpsIndex + m_TimeDelay >= 0).ToList();
+                }
                 var trimmedZebTrajectory = m_ZebTrajectoryPoints
                                           .Skip(m_TimeDelay)
                                           .Take(m_GpsHeadingDegs.Length - 1)
@@ -265,7 +271,7 @@ namespace GarviTor.ZEB.GPSIntegration
 
                 //Find the ZEB positions corresponding to the GPS trajectory points
                 m_TimeAlignedZebTrajectory = m_GpsTrajectoryPoints
-                                           .Select(x => x.GpsIndex)
+                                           .Select(x => x.GpsIndex + Math.Min(m_TimeDelay, 0))
                                            .Select(x => trimmedZebTrajectory[x]).ToArray();
 
                 if (m_TimeAlignedZebTrajectory == null || m_TimeAlignedZebTrajectory.Length < 2)

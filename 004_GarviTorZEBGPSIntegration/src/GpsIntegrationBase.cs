@@ -567,12 +567,11 @@ namespace GarviTor.ZEB.GPSIntegration
             int previousCount = 0;
             double sum = 0;
 
-            // The loop starts at 1 and reads velocity at i-1 because velocity is derived from
-            // deltas, so entry i-1 describes the step ending at point i. m_GpsVelocity must
-            // therefore have at least pointCount-1 entries.
+            // Velocity is derived from deltas with a leading zero, so entry i describes the step
+            // ending at point i (as PerformCoarseAlignment pairs them), and point 0 never moves.
             for (int i = 1; i < pointCount; i++)
             {
-                if (m_GpsVelocity[i - 1] <= s_VelocityThreshold)
+                if (m_GpsVelocity[i] <= s_VelocityThreshold)
                 {
                     continue;
                 }
@@ -956,15 +955,16 @@ namespace GarviTor.ZEB.GPSIntegration
 
             System.Numerics.Quaternion coarseTransformation = System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitZ, (float)Trig.DegreeToRadian(m_CoarseRotationAngleDegrees));
 
-            // Matrix4x4 is filled row by row from the ICP matrix, translation terms included.
+            // The ICP matrix rotates column vectors, while Matrix4x4 rotates row vectors, so each
+            // Matrix4x4 row is filled from an ICP column (the transpose, translation in row 4).
             // CreateFromRotationMatrix uses only the rotation part. The fine rotation is applied
             // after the coarse one, matching the position transform order.
             System.Numerics.Quaternion fineTransformation =
                 System.Numerics.Quaternion.CreateFromRotationMatrix(new System.Numerics.Matrix4x4(
-                    (float)m_ICPResults.Transformation[0, 0], (float)m_ICPResults.Transformation[0, 1], (float)m_ICPResults.Transformation[0, 2], (float)m_ICPResults.Transformation[0, 3],
-                    (float)m_ICPResults.Transformation[1, 0], (float)m_ICPResults.Transformation[1, 1], (float)m_ICPResults.Transformation[1, 2], (float)m_ICPResults.Transformation[1, 3],
-                    (float)m_ICPResults.Transformation[2, 0], (float)m_ICPResults.Transformation[2, 1], (float)m_ICPResults.Transformation[2, 2], (float)m_ICPResults.Transformation[2, 3],
-                    (float)m_ICPResults.Transformation[3, 0], (float)m_ICPResults.Transformation[3, 1], (float)m_ICPResults.Transformation[3, 2], (float)m_ICPResults.Transformation[3, 3]))
+                    (float)m_ICPResults.Transformation[0, 0], (float)m_ICPResults.Transformation[1, 0], (float)m_ICPResults.Transformation[2, 0], (float)m_ICPResults.Transformation[3, 0],
+                    (float)m_ICPResults.Transformation[0, 1], (float)m_ICPResults.Transformation[1, 1], (float)m_ICPResults.Transformation[2, 1], (float)m_ICPResults.Transformation[3, 1],
+                    (float)m_ICPResults.Transformation[0, 2], (float)m_ICPResults.Transformation[1, 2], (float)m_ICPResults.Transformation[2, 2], (float)m_ICPResults.Transformation[3, 2],
+                    (float)m_ICPResults.Transformation[0, 3], (float)m_ICPResults.Transformation[1, 3], (float)m_ICPResults.Transformation[2, 3], (float)m_ICPResults.Transformation[3, 3]))
                 * coarseTransformation;
 
 

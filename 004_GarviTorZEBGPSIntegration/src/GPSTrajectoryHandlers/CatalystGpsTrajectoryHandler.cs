@@ -137,7 +137,7 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
                 if (!Interpolation.ResampleOnFixedX(
                     xyPairs.Select(z => z.x).ToArray(),
                     xyPairs.Select(z => z.y).ToArray(),
-                    s_TimeIntervalAt100Hz, out IEnumerable<double> newHeading, out errorMessage))
+                    s_TimeIntervalAt100Hz, out IEnumerable<double> newTimes, out IEnumerable<double> newHeading, out errorMessage))
                     return false;
 
                 gpsHeading = newHeading.ToList();
@@ -146,19 +146,18 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
                 // Now store the indexes of the points that have been added
                 var timeIndexes = new List<int>(gpsTimeFilled.Count);
 
-                // Each full-line time is searched in the full time list, which must be sorted for
-                // this search. indexStartGuess carries over between calls, so the times of full
-                // lines are expected to rise in order too.
+                // Each full-line time is searched in the resampled 100Hz time grid, so the index
+                // lines up with the resampled heading. indexStartGuess carries over between calls,
+                // so the times of full lines are expected to rise in order.
+                var resampledTimes = newTimes.ToArray();
                 foreach (var t in gpsTimeFilled)
                 {
-                    if (!CollectionSearches.FindClosestPointInSortedArray(time, t, out int index, ref indexStartGuess))
+                    if (!CollectionSearches.FindClosestPointInSortedArray(resampledTimes, t, out int index, ref indexStartGuess))
                     {
                         errorMessage = "Could not find GPS time index.";
                         return false;
                     }
 
-                    // The index refers to the time list that still holds duplicates and short
-                    // lines, not to the resampled heading list.
                     timeIndexes.Add(index);
                 }
 

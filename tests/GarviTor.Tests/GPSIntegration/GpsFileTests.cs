@@ -82,6 +82,10 @@ namespace GarviTor.Tests.GPSIntegration
             Assert.Equal(201, headings.Count);
             Assert.Equal(15.0, headings[150], 6);
             Assert.Equal(new[] { 0, 100, 200 }, points.Select(p => p.GpsIndex));
+            // A repeated time is dropped from the 100 Hz headings, and the position's index follows them.
+            var repeated = folder.Write("repeated.csv", "0,0.1\n10,0.1\n10,0.1\n20,0.1\n30,0.1,51.5,-3.0,100,0.05\n");
+            Assert.True(new CatalystGpsTrajectoryHandler().ReadWithGyro(repeated, new GpsProcessingOptions(), null, out headings, out points, out error), error);
+            Assert.Equal(3, points.Single().GpsIndex);
 
             Assert.False(new CatalystGpsTrajectoryHandler().IsValidFormat(folder.Write("bad.csv", "0,51.5,-3.0\n"), out error));
             Assert.Equal("GPS trajectory file data not in correct format.", error);

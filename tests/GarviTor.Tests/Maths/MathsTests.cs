@@ -26,6 +26,14 @@ namespace GarviTor.Tests.Maths
         }
 
         [Fact]
+        public void IsolatedAxisRotationTurnsByTheAngleBetweenTheTurnedAxes()
+        {
+            var sixtyAboutZ = System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitZ, (float)(Math.PI / 3));
+            var q = SystemQuaternionMaths.IsolateAxisRotation(System.Numerics.Quaternion.Identity, sixtyAboutZ, System.Numerics.Vector3.UnitX);
+            Assert.Equal(60, 2 * Math.Acos(q.W) * 180 / Math.PI, 3);
+        }
+
+        [Fact]
         public void HeadingOfAQuarterTurnAboutZIsNinetyDegrees()
         {
             var half = Math.Sqrt(0.5);

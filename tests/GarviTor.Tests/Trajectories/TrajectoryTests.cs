@@ -136,6 +136,15 @@ namespace GarviTor.Tests.Trajectories
         }
 
         [Fact]
+        public void StaticPeriodsRunningPastTheTrajectoryEndAtItsLastPoint()
+        {
+            var points = Enumerable.Range(0, 1001).Select(i => new RevoTrajectoryPoint(i / 100.0, 0, 0, 0, 1, 0, 0, 0)).ToArray();
+
+            Assert.True(TrajectoryMaths.CreateStaticPeriods(points, new List<double> { 9 }, 1, 2, out var periods, out _, out var error), error);
+            Assert.Equal((800, 1000), (periods[0].StartIndex, periods[0].EndIndex));
+        }
+
+        [Fact]
         public void VideoTimesAreReadFromDiagnosticsAndHorizonFiles()
         {
             using var folder = new TempFolder();

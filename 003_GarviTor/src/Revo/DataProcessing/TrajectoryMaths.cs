@@ -1350,8 +1350,8 @@ namespace GarviTor.Revo.DataProcessing
 						{
 							actualEndTime = userEventTimestamp + windowExtentAfterUserEvent;
 							var tmpEndIndex = Array.FindIndex(trajectoryPoints,
-															  y => (y.TimeStamp > actualEndTime)) - 1;
-							actualEndIndex = tmpEndIndex != -1 ? tmpEndIndex : trajectoryPoints.Length - 1;
+															  y => (y.TimeStamp > actualEndTime));
+							actualEndIndex = tmpEndIndex != -1 ? tmpEndIndex - 1 : trajectoryPoints.Length - 1;
 						}
 
 						staticPeriodsVerified.Add(new StaticPeriod(actualStartTime,
@@ -1496,8 +1496,8 @@ namespace GarviTor.Revo.DataProcessing
 				var startIndex = Array.FindIndex(trajPoints,
 												 y => (y.TimeStamp >= startTime));
 				var tmpEndIndex = Array.FindIndex(trajPoints,
-												  y => (y.TimeStamp > endTime)) - 1;
-				var endIndex = tmpEndIndex != -1 ? tmpEndIndex : trajPoints.Length - 1;
+												  y => (y.TimeStamp > endTime));
+				var endIndex = tmpEndIndex != -1 ? tmpEndIndex - 1 : trajPoints.Length - 1;
 				eventPeriods.Add(new StaticPeriod(startTime, endTime, startIndex, endIndex));
 				// The position is taken at the window's first sample, not at the event time.
 				eventPositions.Add(new GeoXYZDataPoint(trajPoints[startIndex].X,
@@ -1534,8 +1534,8 @@ namespace GarviTor.Revo.DataProcessing
 				var startIndex = Array.FindIndex(trajPoints,
 												 y => (y.TimeStamp >= startTime));
 				var tmpEndIndex = Array.FindIndex(trajPoints,
-												  y => (y.TimeStamp > endTime)) - 1;
-				var endIndex = tmpEndIndex != -1 ? tmpEndIndex : trajPoints.Length - 1;
+												  y => (y.TimeStamp > endTime));
+				var endIndex = tmpEndIndex != -1 ? tmpEndIndex - 1 : trajPoints.Length - 1;
 				return new StaticPeriod(startTime, endTime, startIndex, endIndex);
 			}).ToList();
 

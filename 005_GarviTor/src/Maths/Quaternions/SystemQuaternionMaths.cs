@@ -114,11 +114,11 @@ namespace GarviTor.Maths.Quaternions
                                       0);
             }
 
-            // This quaternion from cross and dot products is not normalised, and its angle is
-            // twice the angle between ra and rb unless it is normalised and half-angle corrected.
-            return new Quaternion(Vector3.Cross(ra,
-                                                rb),
-                                   dot);
+            // With 1 + dot as the real part and normalised, the quaternion turns by the angle
+            // between ra and rb (half-angle form).
+            return Quaternion.Normalize(new Quaternion(Vector3.Cross(ra,
+                                                                     rb),
+                                                       1 + dot));
         }
 
         /// <summary>
