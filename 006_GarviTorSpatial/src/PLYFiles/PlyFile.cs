@@ -20,6 +20,7 @@ namespace GarviTor.Spatial.PLYFiles
 		private const string s_EndOfHeader = "end_header";
 
 		private const string s_FormatTag = "format";
+		private const string s_FormatLine = s_FormatTag + " " + s_BinaryLittleEndian + " " + s_FormatVersio;
 		private const string s_CommentTag = "comment";
 		private const string s_ElementTag = "element";
 		private const string s_PropertyTag = "property";
@@ -84,7 +85,7 @@ namespace GarviTor.Spatial.PLYFiles
 
 				// Check Binary Little Endian
 				line = reader.ReadLine();
-				if (line == null || line != string.Format("{0} {1} {2}", s_FormatTag, s_BinaryLittleEndian, s_FormatVersio))
+				if (line == null || line != s_FormatLine)
 				{
 					HeaderReadError = "Only binary little endian PLY files currently supported.";
 					return false;
@@ -520,7 +521,7 @@ namespace GarviTor.Spatial.PLYFiles
 		public void WriteHeader(BinaryWriter writer)
 		{
 			writer.WriteHeaderLine(s_PlyFirstLine);
-			writer.WriteHeaderLine(string.Format("{0} {1} {2}", s_FormatTag, s_BinaryLittleEndian, s_FormatVersio));
+			writer.WriteHeaderLine(s_FormatLine);
 			foreach (string comment in Comments)
 			{
 				writer.WriteHeaderLine(string.Format("{0} {1}", s_CommentTag, comment));
