@@ -277,10 +277,15 @@ namespace GarviTor.Revo.DataProcessing
 			for (int i = 1; i < m_TrajectoryPointsInSearch.Length; ++i)
 			{
 				double timeDifference = m_TrajectoryPointsInSearch[i].TimeStamp - m_TrajectoryPointsInSearch[i - 1].TimeStamp;
-				// Points with equal time stamps would divide by zero, so no sample is made for
-				// them.
+				// Points with equal time stamps would divide by zero, so their sample repeats the
+				// previous one, keeping sample i between points i and i + 1.
 				if (timeDifference == 0)
+				{
+					linearVelocities.Add(linearVelocities.Count > 0 ? linearVelocities.Last() : 0.0);
+					angularVelocities.Add(angularVelocities.Count > 0 ? angularVelocities.Last() : 0.0);
+					timesForVelocity.Add(m_TrajectoryPointsInSearch[i].TimeStamp);
 					continue;
+				}
 
 				double xDifference = m_TrajectoryPointsInSearch[i].X - m_TrajectoryPointsInSearch[i - 1].X;
 				double yDifference = m_TrajectoryPointsInSearch[i].Y - m_TrajectoryPointsInSearch[i - 1].Y;
