@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GarviTor.Utilities.FileHandling;
@@ -51,8 +52,8 @@ namespace GarviTor.Zeb.FileHandling
 
                 // Values are used as stored, without scaling. Each key must occur exactly once, or
                 // Single throws.
-                sHBStartTime = yaml.Documents.SingleMappingDocument().UniqueNamedChildValue(s_SHBStartTimeTag, double.Parse);
-                unixStartTime = yaml.Documents.SingleMappingDocument().UniqueNamedChildValue(s_UnixStartTimeTag, double.Parse);
+                sHBStartTime = yaml.Documents.SingleMappingDocument().UniqueNamedChildValue(s_SHBStartTimeTag, s => double.Parse(s, CultureInfo.InvariantCulture));
+                unixStartTime = yaml.Documents.SingleMappingDocument().UniqueNamedChildValue(s_UnixStartTimeTag, s => double.Parse(s, CultureInfo.InvariantCulture));
             }
             catch (Exception ex)
             {
