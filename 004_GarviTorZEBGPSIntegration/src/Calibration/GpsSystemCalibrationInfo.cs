@@ -177,9 +177,9 @@ namespace GarviTor.ZEB.GPSIntegration.Calibration
             {
                 try
                 {
-                    // Deleted first because File.Copy without overwrite throws when the target
-                    // exists.
-                    File.Delete(defaultFilePath);
+                    // Opened exclusively first so an existing file that is in use or protected is
+                    // reported before the copy overwrites it.
+                    using (File.Open(defaultFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
                 }
                 catch (IOException)
                 {
@@ -225,7 +225,7 @@ namespace GarviTor.ZEB.GPSIntegration.Calibration
 
             try
             {
-                File.Copy(filePath, defaultFilePath);
+                File.Copy(filePath, defaultFilePath, true);
             }
             catch(UnauthorizedAccessException)
             {
