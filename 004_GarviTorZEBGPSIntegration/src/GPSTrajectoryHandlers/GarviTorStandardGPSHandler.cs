@@ -8,6 +8,7 @@ using GarviTor.ZEB.GPSIntegration.DataStructures;
 using MathNet.Numerics;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media;
@@ -153,13 +154,13 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
 			accuracy = 0;
 			try
 			{
-				// Double.Parse uses the current culture, so a decimal separator other than '.'
-				// changes what parses; any failure, including a short array, is reported as false.
-				time = Double.Parse(line[s_IndexOfTime]);
-				latitude = Double.Parse(line[s_IndexOfLatitude]);
-				longitude = Double.Parse(line[s_IndexOfLongitude]);
-				altitude = Double.Parse(line[s_IndexOfAltitude]);
-				accuracy = Double.Parse(line[s_IndexOfAccuracy]);
+				// Double.Parse uses the invariant culture, so '.' is always the decimal separator;
+				// any failure, including a short array, is reported as false.
+				time = Double.Parse(line[s_IndexOfTime], CultureInfo.InvariantCulture);
+				latitude = Double.Parse(line[s_IndexOfLatitude], CultureInfo.InvariantCulture);
+				longitude = Double.Parse(line[s_IndexOfLongitude], CultureInfo.InvariantCulture);
+				altitude = Double.Parse(line[s_IndexOfAltitude], CultureInfo.InvariantCulture);
+				accuracy = Double.Parse(line[s_IndexOfAccuracy], CultureInfo.InvariantCulture);
 				return true;
 			}
 			catch
