@@ -100,8 +100,9 @@ namespace GarviTor.ZEB.GPSIntegration
 
 
             // Uses m_TimeDelay and both heading arrays, which are set only when time alignment
-            // ran; with time alignment off these may still be unset.
-            if (m_AnalysisOptions.WriteTimeAlignment || m_AnalysisOptions.PlotTimeAlignment)
+            // ran; with time alignment off these may still be unset, so the block is skipped then.
+            if ((m_AnalysisOptions.WriteTimeAlignment || m_AnalysisOptions.PlotTimeAlignment) &&
+                m_GpsHeadingDegs != null && m_ZebHeadingDegs != null)
             {
                 // Window of ZEB headings lying under the GPS record after the delay; with delay 5
                 // and 1000 GPS samples this gives start 6, end 1005, so 998 values from index 5.
