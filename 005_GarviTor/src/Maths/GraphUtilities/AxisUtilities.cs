@@ -94,6 +94,13 @@ namespace GarviTor.Maths.GraphUtilities
                                                out double axisMax,
                                                out double axisTickSpacing)
         {
+            // A single value is given a span around it so the axis keeps a usable width.
+            if (dataMax == dataMin)
+            {
+                var halfSpan = dataMin == 0 ? 1 : Math.Abs(dataMin) / 2;
+                dataMin -= halfSpan;
+                dataMax += halfSpan;
+            }
             var axisRange = GetRoundedAxisRange(dataMax - dataMin);
             // For example, a data span of 37 rounds to a range of 50, and 50 over 5 ticks gives
             // 12.5, which rounds to a tick spacing of 10.
