@@ -3,6 +3,7 @@ using GarviTor.Maths.Quaternions;
 using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Xml.Serialization;
@@ -211,10 +212,10 @@ namespace GarviTor.Spatial.DataStructures
                 {
                     var components = pair.Split('=');
 
-                    if (components.Length == 2)
+                    if (components.Length == 2 && !String.IsNullOrWhiteSpace(components[1]))
                     {
                         //FormatExceptions are fine; assume string is well formated.
-                        var value = double.Parse(components[1].Trim());
+                        var value = double.Parse(components[1].Trim(), CultureInfo.InvariantCulture);
 
                         switch (components[0].Trim().ToLower())
                         {
@@ -250,7 +251,7 @@ namespace GarviTor.Spatial.DataStructures
         public string ConvertPoseToString()
         {
             // Nulls print as empty text, for example "qw=,".
-            return $"x={X}, y={Y}, z={Z}, qw={QW}, qx={QX}, qy={QY}, qz={QZ}";
+            return FormattableString.Invariant($"x={X}, y={Y}, z={Z}, qw={QW}, qx={QX}, qy={QY}, qz={QZ}");
         }
 
         /// <summary>
@@ -412,7 +413,7 @@ namespace GarviTor.Spatial.DataStructures
 
         public static PoseData operator *(Matrix<double> transformationMatrix, PoseData pose)
         {
-            return pose.Transform(transformationMatrix);
+            return new PoseData(pose).Transform(transformationMatrix);
         }
 
         public void TransformBy(Matrix<double> transformationMatrix)
