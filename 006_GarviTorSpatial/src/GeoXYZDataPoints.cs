@@ -33,25 +33,40 @@ namespace GarviTor.Spatial
 		/// </summary>
 		private Angle? m_Phi;
 
+		/// <summary>
+		/// The x
+		/// </summary>
+		private double m_X;
+
+		/// <summary>
+		/// The y
+		/// </summary>
+		private double m_Y;
+
+		/// <summary>
+		/// The z
+		/// </summary>
+		private double m_Z;
+
 		// Public member variables
 
 		/// <summary>
 		/// Gets or sets the x.
 		/// </summary>
 		/// <value>The x.</value>
-		public double X { get; set; }
+		public double X { get { return m_X; } set { m_X = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// Gets or sets the y.
 		/// </summary>
 		/// <value>The y.</value>
-		public double Y { get; set; }
+		public double Y { get { return m_Y; } set { m_Y = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// Gets or sets the z.
 		/// </summary>
 		/// <value>The z.</value>
-		public double Z { get; set; }
+		public double Z { get { return m_Z; } set { m_Z = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="GeoXYZDataPoint"/> class.
@@ -225,8 +240,8 @@ namespace GarviTor.Spatial
 		/// <param name="z">The z coordinate.</param>
 		public void SetXYZ(double x, double y, double z)
 		{
-			// Setting X, Y or Z through their properties does not reset the cached norm, theta and
-			// phi. Only this method does.
+			// Setting X, Y or Z through their properties resets the cached norm, theta and
+			// phi, and so does this method.
 			X = x;
 			Y = y;
 			Z = z;
@@ -239,7 +254,7 @@ namespace GarviTor.Spatial
 		/// <returns>The norm of the point squared.</returns>
 		public double Norm2()
 		{
-			// The squared norm is computed once and reused until SetXYZ clears it.
+			// The squared norm is computed once and reused until a coordinate changes.
 			if (!m_Norm2.HasValue)
 				m_Norm2 = (X * X + Y * Y + Z * Z);
 			return m_Norm2.Value;
