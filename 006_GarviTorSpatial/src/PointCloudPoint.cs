@@ -35,6 +35,21 @@ namespace GarviTor.Spatial
 		/// The phi
 		/// </summary>
 		private Angle? m_Phi;
+
+		/// <summary>
+		/// The x value
+		/// </summary>
+		private double m_X;
+
+		/// <summary>
+		/// The y value
+		/// </summary>
+		private double m_Y;
+
+		/// <summary>
+		/// The z value
+		/// </summary>
+		private double m_Z;
 		#endregion Private Member Variables
 
 		#region Public Member Variables
@@ -42,17 +57,17 @@ namespace GarviTor.Spatial
 		/// <summary>
 		/// The x value
 		/// </summary>
-		public double X { get; set; }
+		public double X { get { return m_X; } set { m_X = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// The y value
 		/// </summary>
-		public double Y { get; set; }
+		public double Y { get { return m_Y; } set { m_Y = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// The z value
 		/// </summary>
-		public double Z { get; set; }
+		public double Z { get { return m_Z; } set { m_Z = value; ClearCalculatedValues(); } }
 
 		/// <summary>
 		/// The intensity
@@ -293,8 +308,7 @@ namespace GarviTor.Spatial
 		/// <param name="z">The z coordinate.</param>
 		public void SetXYZ(double x, double y, double z)
 		{
-			// Setting X, Y or Z through their properties leaves the cached norm and angles as they
-			// were. Only this method clears them.
+			// Setting X, Y or Z through their properties also clears the cached norm and angles.
 			X = x;
 			Y = y;
 			Z = z;
@@ -307,7 +321,7 @@ namespace GarviTor.Spatial
 		/// <returns>The norm of the point squared.</returns>
 		public double Norm2()
 		{
-			// Computed once and reused until SetXYZ clears it.
+			// Computed once and reused until X, Y or Z changes.
 			if (!m_Norm2.HasValue)
 				m_Norm2 = (X * X + Y * Y + Z * Z);
 			return m_Norm2.Value;
@@ -365,7 +379,7 @@ namespace GarviTor.Spatial
 		/// <returns>The theta.</returns>
 		public Angle Theta()
 		{
-			// Cached after the first call. Only SetXYZ resets it.
+			// Cached after the first call. Setting X, Y or Z resets it.
 			if (!m_Theta.HasValue)
 				m_Theta = PointUtilities.CalculateTheta(this);
 			return m_Theta.Value;
