@@ -81,7 +81,7 @@ namespace GarviTor.Spatial.PointMatching
 					}
 
 				// Now that we have the rows column minimum, we need to see if it is greater than the threshold, if so change to NO MATCH
-				if (rowColumnMinimum > m_MaximumThresholdValue)
+				if (rowColumnMinimum > m_MaximumThresholdValue || m_DataColumnLength == 0)
 					rowColumnMinimums[row] = s_NoMatchValue;
 			}
 			return rowColumnMinimums;
