@@ -211,8 +211,10 @@ namespace GarviTor.Spatial.Transformations
         {
             try
             {
-                // Adds to the existing lists and totals without resetting them, so a second run
-                // doubles the aligned list and both error totals.
+                // Clears the aligned list and both totals first, so each run starts from empty.
+                AlignedTransformablePoints = new List<GeoXYZDataPoint>();
+                UnalignedError = 0;
+                AlignedError = 0;
                 for (var i = 0; i < m_PointCount; i++)
                 {
                     AlignedTransformablePoints.Add(TransformationMatrix * UnalignedTransformablePoints[i]);
@@ -247,6 +249,7 @@ namespace GarviTor.Spatial.Transformations
         {      
             // Rotation must run before translation; the translation step measures the centroid of
             // points that have already been rotated.
+            TransformationMatrix = Matrix<double>.Build.DenseIdentity(4);
             if (shouldRotate && !ComputeAlignmentRotationBetweenPointSets(out errorMessage))
             {
                 return false;
