@@ -80,9 +80,9 @@ namespace GarviTor.Spatial.Transformations
         public CoarseAndFineXYTransformer(double coarseXYRotationAngleRadians, double coarseTranslationX, double coarseTranslationY, Matrix<double> fineXYRotationMatrix)
         {
             // Standard 2D rotation matrix [cos -sin; sin cos], counter-clockwise for a positive
-            // angle.
-            var cosAngle = Trig.Cos(coarseXYRotationAngleRadians);
-            var sinAngle = Trig.Sin(coarseXYRotationAngleRadians);
+            // angle, built from the negated metadata angle.
+            var cosAngle = Trig.Cos(-coarseXYRotationAngleRadians);
+            var sinAngle = Trig.Sin(-coarseXYRotationAngleRadians);
 
             m_CoarseRotationR1C1 = cosAngle;
             m_CoarseRotationR1C2 = -sinAngle;
