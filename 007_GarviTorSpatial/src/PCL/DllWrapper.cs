@@ -601,8 +601,15 @@ namespace GarviTor.Spatial.PCL
                 // Passed in as the capacity and overwritten with the number of points retained.
                 int numberOfRetainedIndices = pointCount;
 
-                ApplyMLSSmoothingFilter(instance, cloudX, cloudY, cloudZ, pointCount,
-                    nearestNeighbourSearchRadius, indices, ref numberOfRetainedIndices);
+                if (!ApplyMLSSmoothingFilter(instance, cloudX, cloudY, cloudZ, pointCount,
+                    nearestNeighbourSearchRadius, indices, ref numberOfRetainedIndices))
+                {
+                    if (instance != IntPtr.Zero)
+                    {
+                        DllWrapper.MLSSmoothingFilterWrapper.DisposeMLSSmoothingFilter(instance);
+                    }
+                    throw new InvalidOperationException("The MLS smoothing filter could not be applied.");
+                }
 
                 indices = indices.Take(numberOfRetainedIndices).ToArray();
                 cloudX = cloudX.Take(numberOfRetainedIndices).ToArray();
