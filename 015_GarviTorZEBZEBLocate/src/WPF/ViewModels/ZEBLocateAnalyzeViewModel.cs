@@ -518,13 +518,13 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                     CanProcess = true;
                     ProgressInfo = "";
                     // Reading t.Result rethrows any exception raised inside IntegrateGPS.
-                    if (t.Result) {
+                    if (!t.IsFaulted && t.Result) {
                         m_DialogueService.ShowInformationDialogue(
                                     $"Processing complete.",
                                     m_MessageTitleText, DialogueServices.MessageType.Information);
                     } else {
                         m_DialogueService.ShowInformationDialogue(
-                            "Processing failure: " + errorMessage,
+                            "Processing failure: " + (t.IsFaulted ? t.Exception.GetBaseException().Message : errorMessage),
                             m_MessageTitleText, DialogueServices.MessageType.Error);
                         // No plots or parameters are shown after a failure.
                         return;
