@@ -155,9 +155,14 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
         public void UpdateOptionsToGUI()
         {
             m_EditingOptions = (GpsProcessingOptions)CurrentOptions.Clone();
-            // Only SelectedDataType is raised here, so other bound properties such as the zone,
-            // height type and fixed height are not signalled after a reset.
+            // All bound properties are raised so the view shows the reset values.
             NotifyPropertyChanged("SelectedDataType");
+            NotifyPropertyChanged("CoordinateSystemZone");
+            NotifyPropertyChanged("SelectedExportHeightType");
+            NotifyPropertyChanged("UseUserDefinedZ");
+            NotifyPropertyChanged("UserDefinedZ");
+            NotifyPropertyChanged("HeightTypeSelectable");
+            NotifyPropertyChanged("UserDefinedZAllowed");
         }
         private void SelectProjection()
         {
