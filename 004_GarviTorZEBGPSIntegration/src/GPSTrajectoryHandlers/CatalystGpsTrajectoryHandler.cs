@@ -9,6 +9,7 @@ using GarviTor.ZEB.GPSIntegration.DataStructures;
 using MoreLinq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media;
@@ -93,21 +94,21 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
                     }
 
                     // Time
-                    double timeLine = Math.Round(double.Parse(elements[s_IndexOfTime]) * s_TimeToSecondsScalar, 3);
+                    double timeLine = Math.Round(double.Parse(elements[s_IndexOfTime], CultureInfo.InvariantCulture) * s_TimeToSecondsScalar, 3);
                     time.Add(timeLine);
 
                     // Heading
-                    gpsHeading.Add(double.Parse(elements[s_IndexOfHeading]));
+                    gpsHeading.Add(double.Parse(elements[s_IndexOfHeading], CultureInfo.InvariantCulture));
 
                     if (elements.Length == s_ElementsPerFullFileLineWithGyro)
                     {
-                        var lat = double.Parse(elements[s_IndexOfLatitudeWithGyro]);
-                        var lon = double.Parse(elements[s_IndexOfLongitudeWithGyro]);
-                        var alt = double.Parse(elements[s_IndexOfAltitudeWithGyro]);
+                        var lat = double.Parse(elements[s_IndexOfLatitudeWithGyro], CultureInfo.InvariantCulture);
+                        var lon = double.Parse(elements[s_IndexOfLongitudeWithGyro], CultureInfo.InvariantCulture);
+                        var alt = double.Parse(elements[s_IndexOfAltitudeWithGyro], CultureInfo.InvariantCulture);
 
                         gpsLlaData.Add(new GeoLLADataPoint(lat, lon, alt));
 
-                        accuracy.Add(double.Parse(elements[s_IndexOfAccuracyWithGyro]));
+                        accuracy.Add(double.Parse(elements[s_IndexOfAccuracyWithGyro], CultureInfo.InvariantCulture));
 
                         // Keeps the time of each full line in step with gpsLlaData and accuracy,
                         // so the n-th position can later be matched to its row.
@@ -274,10 +275,10 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
                 {
                     if (dataLine.Length == maxElementsPerLine)
                     {
-                        var lat = double.Parse(dataLine[indexOfLatitude]);
-                        var lon = double.Parse(dataLine[indexOfLongitude]);
-                        var alt = double.Parse(dataLine[indexOfAltitude]);
-                        var acc = double.Parse(dataLine[indexOfAccuracy]);
+                        var lat = double.Parse(dataLine[indexOfLatitude], CultureInfo.InvariantCulture);
+                        var lon = double.Parse(dataLine[indexOfLongitude], CultureInfo.InvariantCulture);
+                        var alt = double.Parse(dataLine[indexOfAltitude], CultureInfo.InvariantCulture);
+                        var acc = double.Parse(dataLine[indexOfAccuracy], CultureInfo.InvariantCulture);
 
                         if (!checkOnly)
                         {
