@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -198,7 +199,7 @@ namespace GarviTor.Spatial
 
         /// <summary>
         /// Returns null when the text does not match or any bound fails double.Parse, which uses
-        /// the current culture; the lazy groups take the first bracketed triple found anywhere in
+        /// the invariant culture; the lazy groups take the first bracketed triple found anywhere in
         /// the string.
         /// </summary>
         public static ThreeDRange FromPipelineString(string pipelineString)
@@ -211,12 +212,12 @@ namespace GarviTor.Spatial
                 var boundsMatch = boundsRegex.Match(pipelineString);
                 if (boundsMatch.Success)
                 {
-                    result = new ThreeDRange(double.Parse(boundsMatch.Groups[1].Value),
-                        double.Parse(boundsMatch.Groups[2].Value),
-                        double.Parse(boundsMatch.Groups[3].Value),
-                        double.Parse(boundsMatch.Groups[4].Value),
-                        double.Parse(boundsMatch.Groups[5].Value),
-                        double.Parse(boundsMatch.Groups[6].Value));
+                    result = new ThreeDRange(double.Parse(boundsMatch.Groups[1].Value, CultureInfo.InvariantCulture),
+                        double.Parse(boundsMatch.Groups[2].Value, CultureInfo.InvariantCulture),
+                        double.Parse(boundsMatch.Groups[3].Value, CultureInfo.InvariantCulture),
+                        double.Parse(boundsMatch.Groups[4].Value, CultureInfo.InvariantCulture),
+                        double.Parse(boundsMatch.Groups[5].Value, CultureInfo.InvariantCulture),
+                        double.Parse(boundsMatch.Groups[6].Value, CultureInfo.InvariantCulture));
                 }
             }
             catch
@@ -242,12 +243,12 @@ namespace GarviTor.Spatial
     public static class ThreeDRangeExtensions
     {
         /// <summary>
-        /// Produces the bracketed layout that FromPipelineString reads, but with current-culture
-        /// number formatting, so a round trip depends on the culture.
+        /// Produces the bracketed layout that FromPipelineString reads, with invariant-culture
+        /// number formatting, so a round trip does not depend on the culture.
         /// </summary>
         public static string ToPipelineString(this ThreeDRange extents)
         {
-            return $"([{extents.XMin},{extents.XMax}],[{extents.YMin},{extents.YMax}],[{extents.ZMin},{extents.ZMax}])";
+            return FormattableString.Invariant($"([{extents.XMin},{extents.XMax}],[{extents.YMin},{extents.YMax}],[{extents.ZMin},{extents.ZMax}])");
         }
     }
 }
