@@ -135,7 +135,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                 .ContinueWith(t =>
                  {
                      SpinnerVisibility = Visibility.Hidden;
-                     if(t.Result)
+                     if(!t.IsFaulted && t.Result)
                      {
                          if (m_PostProcessingAction != null)
                          {
@@ -161,7 +161,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                      }
                      else
                      {
-                         m_DialogueService.ShowInformationDialogue("GPS integration failure: " + errorMessage,
+                         m_DialogueService.ShowInformationDialogue("GPS integration failure: " + (t.IsFaulted ? t.Exception.GetBaseException().Message : errorMessage),
                              m_MessageTitleText, DialogueServices.MessageType.Error);
                      }
                      // Controls are re-enabled on success and on failure alike.
