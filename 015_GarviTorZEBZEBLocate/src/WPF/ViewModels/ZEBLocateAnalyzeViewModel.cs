@@ -536,7 +536,7 @@ namespace GarviTor.ZEB.ZEBLocate.WPF.ViewModels
                     ProgressInfo = "";
 
                     // Any plots given?
-                    if (m_AnalysisOptions.PlotTimeAlignment) {
+                    if (m_AnalysisOptions.PlotTimeAlignment && m_GpsIntegrator.TimeAlignedZEB != null) {
                         // Each requested plot opens its own window on the UI thread and reads the
                         // integrator's result series.
                         Application.Current.Dispatcher.Invoke(() => {
