@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GarviTor.ZEB.GPSIntegration;
@@ -31,6 +32,18 @@ namespace GarviTor.Tests.GPSIntegration
             Assert.True(handler.IsValidFormat(path, out var error), error);
             Assert.True(handler.ReadGpsData(path, new GpsProcessingOptions { GpsType = type }, null, out var points, out error), error);
             return points.Select(p => (p.XYZ.X, p.XYZ.Y, p.Accuracy)).ToArray();
+        }
+
+        /// <summary>Reads as a machine would whose culture writes 1.234,5: dot-decimal files must read the same.</summary>
+        private static T InCommaDecimalCulture<T>(Func<T> read)
+        {
+            var previous = CultureInfo.CurrentCulture;
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            culture.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = culture;
+            try { return read(); }
+            finally { CultureInfo.CurrentCulture = previous; }
         }
 
         private static void AssertOnMeridian((double X, double Y, double Accuracy) point, double accuracy)
@@ -69,7 +82,9 @@ namespace GarviTor.Tests.GPSIntegration
         public void CatalystFilesAreReadWithAndWithoutHeadingAndWithGyroLines()
         {
             using var folder = new TempFolder();
-            AssertOnMeridian(Read(GpsDataType.TrimbleCatalyst, folder.Write("plain.csv", "0,51.5,-3.0,100,0.02\n1000,51.5,-3.0,100,0.03\n"))[1], 0.03);
+            var plain = folder.Write("plain.csv", "0,51.5,-3.0,100,0.02\n1000,51.5,-3.0,100,0.03\n");
+            AssertOnMeridian(Read(GpsDataType.TrimbleCatalyst, plain)[1], 0.03);
+            AssertOnMeridian(InCommaDecimalCulture(() => Read(GpsDataType.TrimbleCatalyst, plain))[1], 0.03);
             AssertOnMeridian(Read(GpsDataType.TrimbleCatalyst, folder.Write("heading.csv", "0,45,51.5,-3.0,100,0.02\n1000,46,51.5,-3.0,100,0.03\n"))[0], 0.02);
 
             // Gyro headings at 100 Hz, with a position every second.
@@ -100,6 +115,7 @@ namespace GarviTor.Tests.GPSIntegration
             var points = Read(GpsDataType.GarviTor_Standard, path);
             Assert.Equal(3, points.Length);
             AssertOnMeridian(points[1], 2);
+            AssertOnMeridian(InCommaDecimalCulture(() => Read(GpsDataType.GarviTor_Standard, path))[1], 2);
 
             var handler = new GarviTorStandardGPSHandler();
             Assert.False(handler.IsValidFormat(folder.Write("six.csv", "0,45,51.5,-3.0,100,0.02\n"), out var error));

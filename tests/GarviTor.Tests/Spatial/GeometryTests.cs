@@ -78,6 +78,12 @@ namespace GarviTor.Tests.Spatial
             Assert.Equal(fixedPoints[0].X, back.X, 6);
             Assert.Equal(fixedPoints[0].Y, back.Y, 6);
             Assert.Equal(fixedPoints[0].Z, back.Z, 6);
+
+            // A second run gives the same transform and errors, not ones built on the first run.
+            Assert.True(align.ComputeAlignmentTransformBetweenPointSets(out error), error);
+            Assert.Equal(moved.Count, align.AlignedTransformablePoints.Count);
+            Assert.True(align.AlignedError < 1e-6, $"aligned error {align.AlignedError}");
+            Assert.Equal(fixedPoints[0].X, (align.TransformationMatrix * moved[0]).X, 6);
         }
 
         [Fact]
@@ -325,8 +331,10 @@ namespace GarviTor.Tests.Spatial
         public void TransformingAPoseTurnsItsPositionAndHeadingTogether()
         {
             var quarterTurn = Matrix<double>.Build.DenseOfArray(new double[,] { { 0, -1, 0, 0 }, { 1, 0, 0, 0 }, { 0, 0, 1, 0 }, { 0, 0, 0, 1 } });
-            var pose = quarterTurn * new PoseData(1, 0, 0, 0, 0, 0, true);
+            var original = new PoseData(1, 0, 0, 0, 0, 0, true);
+            var pose = quarterTurn * original;
 
+            Assert.Equal((1, 0, 0), (original.X, original.Y, original.Heading.Value));
             Assert.Equal(0, pose.X, 9);
             Assert.Equal(1, pose.Y, 9);
             Assert.Equal(90, pose.Heading.Value, 6);

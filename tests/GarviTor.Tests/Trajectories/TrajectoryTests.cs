@@ -106,6 +106,12 @@ namespace GarviTor.Tests.Trajectories
             Assert.Equal(5, finder.StationaryPoses[1].Pose.Y, 3);
             Assert.All(finder.StationaryPoses, p => Assert.True(p.Duration >= 5));
 
+            // Points repeated at the same time keep the later speeds beside their own points.
+            var repeated = TwoStops().SelectMany(r => r.t < 10 ? new[] { r, r } : new[] { r });
+            finder = new StationaryPointFinder(repeated.Select(r => new RevoTrajectoryRPHPoint(r.t, r.x, r.y, r.z, 1, 0, 0, 0)).ToArray(), null);
+            Assert.True(finder.FindStationaryPoses(out error), error);
+            Assert.Equal(new[] { 10.0, 20.0 }, finder.StationaryPoses.Select(p => Math.Round(p.Pose.X, 3)));
+
             Assert.False(new StationaryPointFinder(points.Take(1).ToArray(), null).FindStationaryPoses(out error));
             Assert.Equal("Need more than 1 trajectory point to find the stationary points.", error);
         }
