@@ -62,7 +62,7 @@ namespace GarviTor.Tests.Native
             var sx = target.X.Select(x => x + 0.5).ToArray();
             var sy = target.Y;
 
-            // 006's ICP2D in GarviTor.PCL.ICP, and 007's (used by the GPS integration) in GarviTor.PCL.
+            // GarviTor.Spatial.ICP's ICP2D in GarviTor.PCL.ICP, and GarviTor.Spatial.PCL's (used by the GPS integration) in GarviTor.PCL.
             var options = ICPOptions.CreateDefaultICPOptions(EstimationType.TwoD);
             options.FitnessEpsilon = 0;
             options.MaxIterations = 200;
