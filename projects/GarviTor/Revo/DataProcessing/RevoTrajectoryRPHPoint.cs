@@ -226,11 +226,7 @@ namespace GarviTor.Revo.DataProcessing
 			{
 				// A single unparseable line after the header aborts the whole read. The exception
 				// is caught below, trajectoryPoints stays null and false is returned.
-				trajectoryPoints = File.ReadAllLines(trajectoryFile).Skip(NumberOfHeaderLines).Select(line =>
-				{
-					var p = new RevoTrajectoryRPHPoint(line, isHorizon, useOrbitFrame);
-					return p;
-				}).ToArray();
+				trajectoryPoints = File.ReadAllLines(trajectoryFile).Skip(NumberOfHeaderLines).Select(line => new RevoTrajectoryRPHPoint(line, isHorizon, useOrbitFrame)).ToArray();
 				return true;
 			}
 			catch (Exception ex)

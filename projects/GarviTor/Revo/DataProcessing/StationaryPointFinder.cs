@@ -317,10 +317,9 @@ namespace GarviTor.Revo.DataProcessing
 		/// </summary>
 		private Quaternion IsolateForwardAxisRotation(Quaternion q1, Quaternion q2)
 		{
-			var q = SystemQuaternionMaths.IsolateAxisRotation(q1,
-															  q2,
-															  new Vector3(1, 0, 0));
-			return q;
+			return SystemQuaternionMaths.IsolateAxisRotation(q1,
+															 q2,
+															 new Vector3(1, 0, 0));
 		}
 
 		private bool GetStationaryPeriods(double[] velocities, double velocityThreshold, double[] times,

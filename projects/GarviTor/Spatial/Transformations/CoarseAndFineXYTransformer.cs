@@ -137,8 +137,7 @@ namespace GarviTor.Spatial.Transformations
         {
             // The translation is subtracted after rotating, not added, so the coarse step is
             // rotate then shift by minus the stored offset.
-            var cac = m_CoarseRotationR1C1 * x + m_CoarseRotationR1C2 * y - m_CoarseTranslationX;
-            return cac;
+            return m_CoarseRotationR1C1 * x + m_CoarseRotationR1C2 * y - m_CoarseTranslationX;
         }
 
         /// <summary>
@@ -151,8 +150,7 @@ namespace GarviTor.Spatial.Transformations
         /// <returns>Transformed Y value</returns>
         public double CoarseAlignY(double x, double y)
         {
-            var result = m_CoarseRotationR2C1 * x + m_CoarseRotationR2C2 * y - m_CoarseTranslationY;
-            return result;
+            return m_CoarseRotationR2C1 * x + m_CoarseRotationR2C2 * y - m_CoarseTranslationY;
         }
         
         /// <summary>
@@ -164,8 +162,7 @@ namespace GarviTor.Spatial.Transformations
         public double FineAlignX(double x, double y)
         {
             // Unlike the coarse step, the fine translation is added.
-            var result = (m_FineRotationR1C1 * x + m_FineRotationR1C2 * y) + m_FineTranslationX;
-            return result;
+            return (m_FineRotationR1C1 * x + m_FineRotationR1C2 * y) + m_FineTranslationX;
         }
 
         /// <summary>
@@ -176,8 +173,7 @@ namespace GarviTor.Spatial.Transformations
         /// <returns>Transformed Y value</returns>
         public double FineAlignY(double x, double y)
         {
-            var result = (m_FineRotationR2C1 * x + m_FineRotationR2C2 * y) + m_FineTranslationY;
-            return result;
+            return (m_FineRotationR2C1 * x + m_FineRotationR2C2 * y) + m_FineTranslationY;
         }
 
     }
