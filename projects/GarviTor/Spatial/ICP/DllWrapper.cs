@@ -12,9 +12,8 @@ namespace GarviTor.Spatial.ICP
     {
 
         /// <summary>
-        /// This is a relative path, so Windows resolves it against the process's current directory
-        /// when the first call loads the library. A different working directory at that moment
-        /// makes the call fail with DllNotFoundException.
+        /// This is a relative path, which the runtime looks for beside this assembly first, so the
+        /// process's current directory does not decide where the library is found.
         /// </summary>
         private const string DllPath = @".\ICP\GarviTor.PCL.ICP.dll";
 
