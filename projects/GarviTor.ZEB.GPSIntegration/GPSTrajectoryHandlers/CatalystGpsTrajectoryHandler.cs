@@ -207,10 +207,10 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
         private bool ReadOrCheckGpsData(string filePath, GpsProcessingOptions processingOptions, Action<string> onProgressUpdate, bool checkOnly, out IEnumerable<GpsTrajectoryPoint> gpsTrajectoryPoints, out string errorMessage)
         {
             IEnumerable<GeoXYZDataPoint> csPts;
-            int indexOfLatitude = 2;
-            int indexOfLongitude = 3;
-            int indexOfAltitude = 4;
-            int indexOfAccuracy = 5;
+            int indexOfLatitude = s_IndexOfLatitudeWithGyro;
+            int indexOfLongitude = s_IndexOfLongitudeWithGyro;
+            int indexOfAltitude = s_IndexOfAltitudeWithGyro;
+            int indexOfAccuracy = s_IndexOfAccuracyWithGyro;
             gpsTrajectoryPoints = null;
 
             if (!FileUtilities.ValidateFileForReading(filePath, "GPS data file", out errorMessage))
@@ -246,7 +246,7 @@ namespace GarviTor.ZEB.GPSIntegration.GPSTrajectoryHandlers
                     --indexOfAltitude;
                     indexOfAccuracy--;
                 }
-                else if ((minElementsPerLine != 2 && minElementsPerLine != maxElementsPerLine) || maxElementsPerLine != 6)
+                else if ((minElementsPerLine != s_ElementsPerShortLineWithGyro && minElementsPerLine != maxElementsPerLine) || maxElementsPerLine != s_ElementsPerFullFileLineWithGyro)
                 {
                     errorMessage = "GPS trajectory file data not in correct format.";
                     return false;
