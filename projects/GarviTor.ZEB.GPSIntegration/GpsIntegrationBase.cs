@@ -742,10 +742,11 @@ namespace GarviTor.ZEB.GPSIntegration
 
         protected bool WriteProcessingInfoIfRequiredAndQuit(string errorMessage = null)
         {
-            if (m_AnalysisOptions.WriteProcessingParameters)
+            // The summary needs m_AnalysisFolder, which is not set yet when neither trajectory
+            // exists; the error is then only returned.
+            if (m_AnalysisOptions.WriteProcessingParameters && m_AnalysisFolder != null)
             {
-                // The summary file is written only if there is content or an error. It needs
-                // m_AnalysisFolder, which is set only when the analysis options request files.
+                // The summary file is written only if there is content or an error.
                 if (m_ProcessingInformation.Length > 0 || !string.IsNullOrEmpty(errorMessage))
                 {
                     using (StreamWriter fileWriter = File.CreateText(Path.Combine(m_AnalysisFolder, "Processing Parameter Summary.txt")))

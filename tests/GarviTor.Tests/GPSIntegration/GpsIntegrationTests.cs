@@ -8,6 +8,7 @@ using GarviTor.DotSpatial.Utilities.Projections;
 using GarviTor.Maths.Quaternions;
 using GarviTor.Revo.DataProcessing;
 using GarviTor.Spatial;
+using GarviTor.Spatial.ICP;
 using GarviTor.Spatial.LASZ;
 using GarviTor.Tests.Spatial;
 using GarviTor.Tests.Trajectories;
@@ -155,6 +156,13 @@ namespace GarviTor.Tests.GPSIntegration
                 new GpsProcessingOptions(), null, null);
             Assert.True(integration.IntegrateGPS(out var error), error);
             Assert.True(integration.RmsDistanceBetweenTrajectories < 0.05);
+
+            // With neither trajectory there is no analysis folder for the summary, and the error is returned.
+            integration = new GyroIntegration();
+            integration.Initialise(folder.File("none.txt"), folder.File("none.csv"), null, new GpsSystemCalibrationInfo(), new GpsProcessingOptions(),
+                new GpsAnalysisOptions { WriteProcessingParameters = true }, new ICPOptions(), null, null);
+            Assert.False(integration.IntegrateGPS(out error));
+            Assert.Equal("No valid ZEB or GPS trajectory file selected.", error);
         }
     }
 }
