@@ -35,7 +35,7 @@ namespace GarviTor.Tests.GPSIntegration
         }
 
         /// <summary>Reads as a machine would whose culture writes 1.234,5: dot-decimal files must read the same.</summary>
-        private static T InCommaDecimalCulture<T>(Func<T> read)
+        internal static T InCommaDecimalCulture<T>(Func<T> read)
         {
             var previous = CultureInfo.CurrentCulture;
             var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();

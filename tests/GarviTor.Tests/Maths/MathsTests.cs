@@ -173,6 +173,11 @@ namespace GarviTor.Tests.Maths
             Assert.True(Angles.DegMinSecToDecimalDegrees("-12.3045", out degrees));
             Assert.Equal(-(12 + 30 / 60.0 + 45 / 3600.0), degrees, 8);
             Assert.False(Angles.DegMinSecToDecimalDegrees("x.30", out _));
+            // One minute digit is tens of minutes; fractional seconds read the same on a comma-decimal machine.
+            Assert.True(Angles.DegMinSecToDecimalDegrees("12.3", out degrees));
+            Assert.Equal(12.5, degrees, 8);
+            Assert.True(GPSIntegration.GpsFileTests.InCommaDecimalCulture(() => Angles.DegMinSecToDecimalDegrees("12.300630", out degrees)));
+            Assert.Equal(12 + 30 / 60.0 + 6.3 / 3600.0, degrees, 8);
 
             Assert.Equal(-170.0, Angles.CoerceAngleTo180(190), 9);
             Assert.True(Angles.AverageAnglesInPlusMinus180(new[] { 170.0, -170.0 }, out var average, out _));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace GarviTor.Utilities.DataProcessing
@@ -101,7 +102,8 @@ namespace GarviTor.Utilities.DataProcessing
                 return true;
             }
 
-            // A single minute digit is read as that many minutes. Example: "12.3" gives 12 + 3/60.
+            // A single minute digit is tens of minutes, as a single seconds digit is tens of
+            // seconds below. Example: "12.3" gives 12 + 30/60.
             int remainingMinuteDigits = 1;
             if (degMinSec.Length > dotIndex + 2)
             {
@@ -109,7 +111,7 @@ namespace GarviTor.Utilities.DataProcessing
             }
 
             int minutes;
-            if (!int.TryParse(degMinSec.Substring(dotIndex + 1, remainingMinuteDigits), out minutes))
+            if (!int.TryParse(degMinSec.Substring(dotIndex + 1, remainingMinuteDigits).PadRight(2, '0'), out minutes))
                 return false;
 
             // Minutes and seconds take the sign of the degrees, so "-12.30" gives -12.5.
@@ -135,7 +137,7 @@ namespace GarviTor.Utilities.DataProcessing
             decimal remainingSeconds;
             // Digits after the first two seconds digits become fractional seconds. Example: "1234"
             // gives 12.34.
-            if (!decimal.TryParse(seconds.Insert(2, "."), out remainingSeconds))
+            if (!decimal.TryParse(seconds.Insert(2, "."), NumberStyles.Number, CultureInfo.InvariantCulture, out remainingSeconds))
                 return false;
 
             decDegrees += sign * remainingSeconds * s_AngleSecondsScalor;
