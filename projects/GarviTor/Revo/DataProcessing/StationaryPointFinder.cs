@@ -182,6 +182,10 @@ namespace GarviTor.Revo.DataProcessing
 				return false;
 			}
 
+			// Still spans are kept only within the section itself, not in its padding.
+			double firstTime = m_AllTrajectoryPoints[startIndex].TimeStamp;
+			double lastTime = m_AllTrajectoryPoints[endIndex].TimeStamp;
+
 			// The 50-point padding is half the median window and is clamped to the bounds of the
 			// array.
 			startIndex = Math.Max(0, startIndex - 50);
@@ -230,7 +234,7 @@ namespace GarviTor.Revo.DataProcessing
 
 			// startIndex is the padded start and maps search indices back to indices in the full
 			// trajectory.
-			if (!FindAveragePoseInEachStationaryPeriod(combinedStationaryPeriods, startIndex, out errorMessage))
+			if (!FindAveragePoseInEachStationaryPeriod(combinedStationaryPeriods, startIndex, firstTime, lastTime, out errorMessage))
 				return false;
 
 			errorMessage = string.Empty;
@@ -398,13 +402,10 @@ namespace GarviTor.Revo.DataProcessing
 		}
 
 		private bool FindAveragePoseInEachStationaryPeriod(List<StationaryPeriod> combinedStationaryPeriods,
-														   int startIndex, out string errorMessage)
+														   int startIndex, double firstTime, double lastTime, out string errorMessage)
 		{
 			errorMessage = string.Empty;
 			// Remember that velocities are only between two points. Velocity at i is between i and i + 1
-			double firstTime = VelocityTimes.First();
-			double lastTime = VelocityTimes.Last();
-
 			foreach (var combStat in combinedStationaryPeriods)
 			{
 				// try and find the point at the minimum linear velocity.
