@@ -159,6 +159,33 @@ namespace GarviTor.Tests.Spatial
             Assert.True(LASZFileReadWrite.ReadLASZFile(output, out List<PointCloudPoint> written, out _, out error), error);
             Assert.Equal(new[] { 1101.5, 1104.5 }, written.Select(p => Math.Round(p.X, 3)));
             Assert.Equal(new[] { 199.25, 196.25 }, written.Select(p => Math.Round(p.Y, 3)));
+
+            // With no X values in memory the file's X values are written.
+            cloud.XValues = null;
+            cloud.YValues = Points().Select(p => p.Y - 100).ToArray();
+            Assert.True(LASZFileReadWrite.ReadWriteModifiedPointsToLASZFile(path, output, cloud, new ThreeDRange(0, 200, 0, 300, 0, 20), new[] { 1, 4 }, out error), error);
+            Assert.True(LASZFileReadWrite.ReadLASZFile(output, out written, out _, out error), error);
+            Assert.Equal(new[] { 101.5, 104.5 }, written.Select(p => Math.Round(p.X, 3)));
+            Assert.Equal(new[] { 99.25, 96.25 }, written.Select(p => Math.Round(p.Y, 3)));
+        }
+
+        [Fact]
+        public void NormalsFromASingleNormalsFileAreReadWithTheirPoints()
+        {
+            using var folder = new TempFolder();
+            var path = WriteCloud(folder, "cloud.las");
+            Directory.CreateDirectory(folder.File("normals"));
+            using (var writer = new BinaryWriter(File.Create(folder.File("normals/0.bin"))))
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    writer.Write(i); writer.Write(0.0); writer.Write(i * 0.1); writer.Write(1.0);
+                }
+            }
+
+            Assert.True(LASZFileReadWrite.ReadLASZFileAndNormalsFiles(path, 2, folder.File("normals"), out var points, out _, out var error), error);
+            Assert.Equal(new[] { 100.5, 102.5, 104.5 }, points.Select(p => Math.Round(p.X, 3)));
+            Assert.Equal(new[] { 0.0, 0.2, 0.4 }, points.Select(p => Math.Round(p.NormalY, 9)));
         }
 
         [Fact]

@@ -596,9 +596,9 @@ namespace GarviTor.Spatial.LASZ
 
                     // curIndex points at the normals file whose first index is 0, meaning the file
                     // that holds the normal for point 0. smallestIndex tracks the file that will
-                    // supply the next run of points.
+                    // supply the next run of points; with a single file that is the same file.
                     int curIndex = -1;
-                    int smallestIndex = indices[0] == 0 ? 1 : 0;
+                    int smallestIndex = indices[0] == 0 && indices.Count > 1 ? 1 : 0;
 
                     for (int i = 0; i < indices.Count; i++)
                     {
@@ -656,7 +656,7 @@ namespace GarviTor.Spatial.LASZ
                         if (i + 1 == indices[smallestIndex])
                         {
                             curIndex = smallestIndex;
-                            smallestIndex = curIndex == 0 ? 1 : 0;
+                            smallestIndex = curIndex == 0 && indices.Count > 1 ? 1 : 0;
 
                             for (int index = 0; index < indices.Count; index++)
                             {
@@ -1120,14 +1120,16 @@ namespace GarviTor.Spatial.LASZ
                 lasWriter.laszip_clean();
 
                 ushort sourceID = 0;
+                ulong pointsInFile = 0;
                 laszip.net.laszip_header fileScaling = null;
                 // The header callback runs before any point is read. It records the file source ID
                 // used for all rewritten points and sets the writer header from the given extents.
-                // The writer header is built on the reader's header object, so the file's scales
-                // and offsets are kept first for the coordinates that are not in memory.
+                // The writer header is built on the reader's header object, so the file's scales,
+                // offsets and point count are kept first for the coordinates that are not in memory.
                 Func<laszip.net.laszip_header, string> onHeaderRead = ((lasHeader) =>
                 {
                     sourceID = lasHeader.file_source_ID;
+                    pointsInFile = GetNumberOfPoints(lasHeader);
                     fileScaling = new laszip.net.laszip_header
                     {
                         x_scale_factor = lasHeader.x_scale_factor, y_scale_factor = lasHeader.y_scale_factor, z_scale_factor = lasHeader.z_scale_factor,
@@ -1156,7 +1158,7 @@ namespace GarviTor.Spatial.LASZ
                         // wanted index, one point is written and the loop moves on to the next
                         // wanted index. pointIndicesToWrite must be ascending, and the loop stops
                         // early once every index has been written.
-                        for (int j = 0; j < pointCloudData.XValues.Length; j++)
+                        for (int j = 0; j < (int)pointsInFile; j++)
                         {
                             lasReader.laszip_read_point();
                             var point = lasReader.point;
