@@ -266,6 +266,12 @@ namespace GarviTor.Tests.Spatial
             int start = 0;
             Assert.True(spline.Interpolate(2.5, ref start, out var position, out error));
             Assert.Equal(2.5, position.X, 9);
+            // Knots two apart on x = t * t: the tangents span the whole interval, so the middle is exact.
+            times = new List<double> { 0, 2, 4, 6 };
+            spline = new CubicHermiteSpline<GeoXYZDataPoint>(times, times.Select(t => new GeoXYZDataPoint(t * t, 0, 0)).ToList());
+            start = 0;
+            Assert.True(spline.Interpolate(3, ref start, out position, out error));
+            Assert.Equal(9, position.X, 9);
             var linear = new LinearScalarInterpolant(new List<double> { 2, 0, 1 }, new List<double> { 20, 0, 10 });
             start = 0;
             Assert.True(linear.Interpolate(0.5, ref start, out var value, out error));
@@ -306,6 +312,24 @@ namespace GarviTor.Tests.Spatial
             Assert.Equal(new[] { 0, 1, 0 }, readFaces.Single());
 
             Assert.Equal("PLY file header error: File does not appear to be PLY file.", new PlyFile(new MemoryStream(new byte[] { 65, 10 })).HeaderReadError);
+
+            // A file from elsewhere: CR LF line ends, a comment in two-byte characters, an element that is not read
+            // before the one that is, and a list property between the two that are read.
+            stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            writer.Write(System.Text.Encoding.UTF8.GetBytes("ply\r\nformat binary_little_endian 1.0\r\ncomment température\r\n" +
+                "element camera 1\r\nproperty double view\r\nelement vertex 2\r\nproperty float x\r\nproperty list uchar int ring\r\nproperty float y\r\nend_header\r\n"));
+            writer.Write(99.0);
+            writer.Write(1f); writer.Write((byte)2); writer.Write(7); writer.Write(8); writer.Write(2f);
+            writer.Write(3f); writer.Write((byte)0); writer.Write(4f);
+            stream.Position = 0;
+            read = new PlyFile(stream);
+            Assert.Null(read.HeaderReadError);
+            Assert.Equal(new[] { "température" }, read.Comments);
+            readXyz = new List<float>();
+            Assert.True(read.ConfigureReadOfPropertiesFromElement("vertex", new List<string> { "x", "y" }, readXyz, out error), error);
+            Assert.True(read.ReadRequestedData(out error), error);
+            Assert.Equal(new float[] { 1, 2, 3, 4 }, readXyz);
         }
 
         [Fact]
@@ -321,6 +345,11 @@ namespace GarviTor.Tests.Spatial
             Assert.Equal(90, read.Heading);
             Assert.Equal(pose.QW.Value, read.QW.Value, 12);
             Assert.True(read.HasQuat && read.HasRPH);
+
+            // A pose read back from its string takes its angles from the quaternion.
+            var parsed = PoseData.ParseFromString(pose.ConvertPoseToString());
+            Assert.Equal(90, parsed.XYZRPH.Heading, 6);
+            Assert.Equal(10.123456, parsed.Roll.Value, 6);
 
             // Undoing the pose moves its own position to the origin.
             var origin = Transformations.CreateInvertedTransformationMatrix(pose) * Vector<double>.Build.DenseOfArray(new[] { pose.X, pose.Y, pose.Z, 1 });

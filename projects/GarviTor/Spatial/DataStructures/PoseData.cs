@@ -199,7 +199,7 @@ namespace GarviTor.Spatial.DataStructures
         public static PoseData ParseFromString(string poseString)
         {
             // A part that is missing or has no "=" keeps the identity values. Roll, pitch and
-            // heading keys are never read, so they stay 0 even when the quaternion is set.
+            // heading keys are never read; they are set from the quaternion at the end.
             var data = ZeroTransform;
 
             string[] keyValuePairs;
@@ -245,6 +245,7 @@ namespace GarviTor.Spatial.DataStructures
                 }
             }
 
+            data.SetRPHFromQuaternions();
             return data;
         }
 

@@ -52,12 +52,12 @@ namespace GarviTor.Spatial.Interpolants
             x2 = x2.Divide(ip1 - h);
             y2 = Q3.Subtract(Q2);
             y2 = y2.Divide(ip2 - ip1);
-            Q1P1 = x2;
+            Q1P1 = x2.Multiply(ip1 - h);
             x2 = x2.Add(y2);
-            w = x2.Multiply(0.5);
+            w = x2.Multiply(0.5 * (ip1 - h));
             // The coefficients are Q1, m1, -3Q1 - 2m1 + 3Q2 - m2 and 2Q1 + m1 - 2Q2 + m2. This is
             // the Hermite form for t in [0,1], here with start tangent m1 as the one-sided slope
-            // and end tangent w as the averaged slope.
+            // and end tangent w as the averaged slope, both times the interval width.
             Coefficients.Add(new List<T> { Q1, Q1P1, Q1.Multiply(-3).Add(Q1P1.Multiply(-2)).Add(Q2.Multiply(3)).Add(w.Multiply(-1)), Q1.Multiply(2).Add(Q1P1).Add(Q2.Multiply(-2)).Add(w) });
 
             // LOOP UNTIL THE SECOND TO LAST POINT
@@ -81,9 +81,9 @@ namespace GarviTor.Spatial.Interpolants
                 y2 = Q3.Subtract(Q2);
                 y2 = y2.Divide(ip2 - ip1);
                 w = zero.Add(x2);
-                Q1P1 = w.Multiply(0.5);
+                Q1P1 = w.Multiply(0.5 * (ip1 - h));
                 x2 = x2.Add(y2);
-                w = x2.Multiply(0.5);
+                w = x2.Multiply(0.5 * (ip1 - h));
                 // Adds one coefficient set per interval, in sorted order.
                 Coefficients.Add(new List<T> { Q1, Q1P1, Q1.Multiply(-3).Add(Q1P1.Multiply(-2)).Add(Q2.Multiply(3)).Add(w.Multiply(-1)), Q1.Multiply(2).Add(Q1P1).Add(Q2.Multiply(-2)).Add(w) });
             }
@@ -102,8 +102,8 @@ namespace GarviTor.Spatial.Interpolants
             x2 = Q2.Subtract(Q1);
             x2 = x2.Divide(ip1 - h);
             w = zero.Add(x2);
-            Q1P2 = w.Multiply(0.5);
-            Q2P2 = x2;
+            Q1P2 = w.Multiply(0.5 * (ip1 - h));
+            Q2P2 = x2.Multiply(ip1 - h);
 
             // In total there are m_InputDataPointsCount - 1 coefficient sets.
             Coefficients.Add(new List<T> { Q1, Q1P2, Q1.Multiply(-3).Add(Q1P2.Multiply(-2)).Add(Q2.Multiply(3)).Add(Q2P2.Multiply(-1)), Q1.Multiply(2).Add(Q1P2).Add(Q2.Multiply(-2)).Add(Q2P2) });

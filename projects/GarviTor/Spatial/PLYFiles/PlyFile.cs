@@ -67,6 +67,13 @@ namespace GarviTor.Spatial.PLYFiles
 				return false;
 			}
 
+			// The header's line end is one byte, or two where the "ply" line ends in a carriage
+			// return.
+			byte[] firstBytes = new byte[s_PlyFirstLine.Length + 1];
+			m_InputStream.Read(firstBytes, 0, firstBytes.Length);
+			m_InputStream.Seek(0, SeekOrigin.Begin);
+			int lineEndLength = firstBytes[s_PlyFirstLine.Length] == '\r' ? 2 : 1;
+
 			// The stream is left open so the binary data after the header can still be read.
 			using (StreamReader reader = new StreamReader(m_InputStream, Encoding.UTF8, true, 1024, true))
 			{
@@ -79,9 +86,8 @@ namespace GarviTor.Spatial.PLYFiles
 					HeaderReadError = "PLY file header error: File does not appear to be PLY file.";
 					return false;
 				}
-				// The plus one counts the line break, so the offset assumes single-byte characters
-				// and one-character line ends.
-				charCount += line.Length + 1;
+				// The offset counts the UTF-8 bytes of each line and its line end.
+				charCount += Encoding.UTF8.GetByteCount(line) + lineEndLength;
 
 				// Check Binary Little Endian
 				line = reader.ReadLine();
@@ -90,7 +96,7 @@ namespace GarviTor.Spatial.PLYFiles
 					HeaderReadError = "Only binary little endian PLY files currently supported.";
 					return false;
 				}
-				charCount += line.Length + 1;
+				charCount += Encoding.UTF8.GetByteCount(line) + lineEndLength;
 
 				bool isEndofHeader = false;
 				while (!isEndofHeader)
@@ -101,7 +107,7 @@ namespace GarviTor.Spatial.PLYFiles
 						HeaderReadError = "PLY file header error: Empty line.";
 						return false;
 					}
-					charCount += line.Length + 1;
+					charCount += Encoding.UTF8.GetByteCount(line) + lineEndLength;
 					string[] items = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 					// A blank line splits into no items, so this indexing throws instead of
 					// setting HeaderReadError.
@@ -236,8 +242,8 @@ namespace GarviTor.Spatial.PLYFiles
 			{
 				foreach (PlyElement element in Elements)
 				{
-					// Elements that were not requested are not skipped, so any unrequested element
-					// placed before a requested one shifts all later reads.
+					// Elements that were not requested are skipped, so later requested elements
+					// are read from their own data.
 					if (m_RequestedElements.Contains(element.Name))
 					{
 						// when getting data, make sure that it comes from the element
@@ -274,9 +280,16 @@ namespace GarviTor.Spatial.PLYFiles
 								else
 								{
 									// 'forget' about this element, skip it
-									reader.SkipData(property.PropertyType);
+									SkipProperty(reader, property);
 								}
 							}
+						}
+					}
+					else
+					{
+						for (long elementNumber = 0; elementNumber < element.Size; elementNumber++)
+						{
+							element.Properties.ForEach(property => SkipProperty(reader, property));
 						}
 					}
 				}
@@ -286,6 +299,18 @@ namespace GarviTor.Spatial.PLYFiles
 			{
 				errorMessage = "Error reading PLY file data: " + exception.Message;
 				return false;
+			}
+		}
+
+		/// <summary>
+		/// Skips one value of a property; a list property is its count and that many values.
+		/// </summary>
+		private static void SkipProperty(BinaryReader reader, PlyProperty property)
+		{
+			long count = property.IsList ? Convert.ToInt64(reader.ReadDataType(property.ListCountType)) : 1;
+			for (long i = 0; i < count; i++)
+			{
+				reader.SkipData(property.PropertyType);
 			}
 		}
 
