@@ -139,9 +139,8 @@ namespace GarviTor.Spatial.Transformations
             try
             {
                 IList<GeoXYZDataPoint> translatedPointSet = new List<GeoXYZDataPoint>();
-                // When the rotation step was skipped, TransformationMatrix equals identity and
-                // translatedPointSet stays empty, so the centroid loop below indexes an empty list
-                // and fails.
+                // Matrix has no value equality, so this compares references and always holds:
+                // translatedPointSet is filled even when the rotation step was skipped.
                 if (TransformationMatrix != Matrix<double>.Build.DenseIdentity(4))
                 {
                     for (var i = 0; i < m_PointCount; i++)
