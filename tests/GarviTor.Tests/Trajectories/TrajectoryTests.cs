@@ -115,6 +115,8 @@ namespace GarviTor.Tests.Trajectories
             // A search from 20 s leaves out the stop that starts in the padding before it.
             Assert.True(new StationaryPointFinder(points, null).FindStationaryPoses(20, 60, out var poses, out error), error);
             Assert.Equal(new[] { 20.0 }, poses.Select(p => Math.Round(p.Pose.X, 3)));
+            Assert.False(new StationaryPointFinder(points, null).FindStationaryPoses(70, 80, out _, out error));
+            Assert.Equal("Insufficient points in data section to search for stationary points.", error);
 
             Assert.False(new StationaryPointFinder(points.Take(1).ToArray(), null).FindStationaryPoses(out error));
             Assert.Equal("Need more than 1 trajectory point to find the stationary points.", error);

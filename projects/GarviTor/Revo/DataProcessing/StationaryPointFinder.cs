@@ -155,8 +155,8 @@ namespace GarviTor.Revo.DataProcessing
 			// Starts at the last point at or before startTime, so the first interval spans
 			// startTime.
 			if (startTime > m_AllTrajectoryPoints.First().TimeStamp)
-				startIndex = Array.FindIndex(m_AllTrajectoryPoints,
-											 x => x.TimeStamp > startTime) - 1;
+				startIndex = Array.FindLastIndex(m_AllTrajectoryPoints,
+												 x => x.TimeStamp <= startTime);
 
 			// Ends at the first point after endTime.
 			if (endTime < m_AllTrajectoryPoints.Last().TimeStamp)
