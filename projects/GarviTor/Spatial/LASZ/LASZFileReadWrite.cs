@@ -1120,7 +1120,7 @@ namespace GarviTor.Spatial.LASZ
                 lasWriter.laszip_clean();
 
                 ushort sourceID = 0;
-                ulong pointsInFile = 0;
+                int pointsInFile = 0;
                 laszip.net.laszip_header fileScaling = null;
                 // The header callback runs before any point is read. It records the file source ID
                 // used for all rewritten points and sets the writer header from the given extents.
@@ -1129,7 +1129,7 @@ namespace GarviTor.Spatial.LASZ
                 Func<laszip.net.laszip_header, string> onHeaderRead = ((lasHeader) =>
                 {
                     sourceID = lasHeader.file_source_ID;
-                    pointsInFile = GetNumberOfPoints(lasHeader);
+                    pointsInFile = (int)GetNumberOfPoints(lasHeader);
                     fileScaling = new laszip.net.laszip_header
                     {
                         x_scale_factor = lasHeader.x_scale_factor, y_scale_factor = lasHeader.y_scale_factor, z_scale_factor = lasHeader.z_scale_factor,
@@ -1158,7 +1158,7 @@ namespace GarviTor.Spatial.LASZ
                         // wanted index, one point is written and the loop moves on to the next
                         // wanted index. pointIndicesToWrite must be ascending, and the loop stops
                         // early once every index has been written.
-                        for (int j = 0; j < (int)pointsInFile; j++)
+                        for (int j = 0; j < pointsInFile; j++)
                         {
                             lasReader.laszip_read_point();
                             var point = lasReader.point;
